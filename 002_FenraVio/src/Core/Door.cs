@@ -412,4 +412,26 @@ namespace FenraVio.Core
             catch { return (new List<Option>(), reply.Err.Trim().Length > 0 ? reply.Err.Trim() : Lang.T("консольная команда не ответила")); }
         }
     }
+    /// <summary>A process to start: the program and its words, one argument each.</summary>
+    public sealed class Launch
+    {
+        public string Exe { get; init; } = "";
+        public List<string> Args { get; init; } = [];
+    }
+
+    /// <summary>One event a running operation printed after the control mark.</summary>
+    public sealed class DoorEvent
+    {
+        public string Kind { get; init; } = "";
+        public string Outcome { get; init; } = "";
+        public string Message { get; init; } = "";
+        public double Progress { get; init; }
+        public string Activity { get; init; } = "";
+    }
+
+    /// <summary>What a question to the console program brought back.</summary>
+    public sealed record Reply(int Code, string Out, string Err)
+    {
+        public bool Ok => Code == 0;
+    }
 }

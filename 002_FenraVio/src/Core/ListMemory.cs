@@ -21,7 +21,7 @@ public sealed class ListMemory
     public int Count => _kept.Count;
 
     /// <summary>A key's list (and the trouble that came with it) if it was read before.</summary>
-    public bool TryGet(string key, out (List<Option> Options, string Trouble) known)
+    public bool TryGet(string key, out (List<Option> Rows, string Message) known)
     {
         if (_kept.TryGetValue(key, out var kept))
         {

@@ -71,6 +71,9 @@ public sealed class Described
     public IEnumerable<Node> Operations()
         => Layout.Sections.SelectMany(section => section.Pages).SelectMany(page => page.Operations())
             .Concat(Layout.Service).Concat(Layout.Folders);
+
+    /// <summary>The operations of the description, the card operations too, that `include` picks.</summary>
+    public IEnumerable<Node> Nodes(System.Func<Node, bool> include) => Operations().Concat(CardOperations).Where(include);
 }
 
 public sealed class ProjectPaths

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -236,7 +237,7 @@ public sealed partial class Form
         Add(option.Page, "page", "external-link", Tones.PageLink, "Открыть страницу загрузки программы.");
         return row;
 
-        void Add(bool present, string action, string icon, Tone tone, string said)
+        void Add(bool present, string action, string icon, IBrush tone, string said)
         {
             if (!present)
             {
@@ -273,7 +274,7 @@ public sealed partial class Form
         Add("link", option.Key, "external-link", Tones.PageLink, "Только ссылка на файл этой версии: в терминал и в report\\links.txt, ничего не скачивается.");
         return row;
 
-        void Add(string action, string label, string icon, Tone tone, string said)
+        void Add(string action, string label, string icon, IBrush tone, string said)
         {
             Control face = Buttons.Named(icon, tone, 17, said, () => VersionPressed?.Invoke(field.Id, action, option, field));
             Button button = new()

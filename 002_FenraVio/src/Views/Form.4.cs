@@ -378,6 +378,12 @@ public sealed partial class Form
             // Re-arranges so the visible cards close up without gaps.
             Arrange();
         }
+
+        // TEMP PLACEHOLDER (H-form)
+        void Changed(object? sender, Avalonia.Interactivity.RoutedEventArgs e) { }
+        void Load() { }
+        string Count() => "";
+        Control All(string label, string tip, bool on) => new Button();
     }
 
     /// <summary>

@@ -92,7 +92,7 @@ public sealed partial class Form
     }
 
     public Action? Grown { get; set; }
-    public Func<(string Model, string? Profile)>? Folders { get; set; }
+    public Func<(string Source, string Target)>? Folders { get; set; }
     public bool Asking => _asking.Count > 0;
     public int Asked { get; private set; }
 
@@ -503,7 +503,7 @@ public sealed partial class Form
     private Control Band(Node node, Field field)
     {
         var grid = new Grid();
-        var options = OptionsOf(node, field).Choices;
+        var options = OptionsOf(node, field).Rows;
         var buttons = new List<(ToggleButton Plate, string Value)>();
         foreach (var option in options.Where(option => !option.Header))
         {

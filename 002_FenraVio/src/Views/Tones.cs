@@ -157,5 +157,9 @@ public static class Tones
     public sealed record Look(
         IBrush Rim, IBrush RimOver, IBrush RimOn,
         IBrush Wash, IBrush WashOver, IBrush WashOn,
-        IBrush BoxRim, IBrush Box, IBrush Fill, IBrush FillRim, IBrush Ink);
+        IBrush BoxRim, IBrush Box, IBrush Fill, IBrush FillRim, IBrush Ink)
+    {
+        public IBrush Some => WashOver; // TEMP
+    }
+    public static Look Muted => Of("default"); // TEMP
 }

@@ -1,0 +1,12 @@
+// TEMP PLACEHOLDER (H-app)
+using Avalonia;
+
+namespace FenraVio;
+
+internal static class Program
+{
+    [STAThread]
+    public static void Main(string[] args) => BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UsePlatformDetect();
+}

@@ -1,0 +1,17 @@
+using Avalonia.Headless.XUnit;
+using Xunit;
+
+namespace FenraVio.Tests;
+
+public class StartTests
+{
+    [AvaloniaFact]
+    public void The_window_builds_with_every_named_control()
+    {
+        var window = new MainWindow();
+        foreach (var name in new[] { "VersionText", "ServiceRow", "LangRu", "LangEn", "ThemeButton", "SheetSettings", "SheetAbout",
+                     "SectionRow", "PageRow", "BandHost", "PageHost", "CardsNote", "ActionBar", "ActionTitle", "ActionButtons", "ActionReset",
+                     "SourceBox", "TargetBox", "FolderTools", "LogPages", "CommandBox", "StatusText", "ProgressBar", "StopButton", "SheetHost" })
+            Assert.NotNull(window.FindControl<Avalonia.Controls.Control>(name) ?? (object?)window.FindNameScope()?.Find(name));
+    }
+}
