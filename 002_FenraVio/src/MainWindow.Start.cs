@@ -185,7 +185,7 @@ public partial class MainWindow
                 await Dispatcher.UIThread.InvokeAsync(() => heard(line));
         }
         await Task.WhenAll(Pump(process.StandardOutput), Pump(process.StandardError), process.WaitForExitAsync());
-        _process = null;
+        if (_process == process) _process = null;
         var code = process.ExitCode;
         process.Dispose();
         return code;

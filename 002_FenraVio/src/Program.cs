@@ -1,12 +1,24 @@
-// TEMP PLACEHOLDER (H-app)
 using Avalonia;
+using FenraVio.Core;
 
 namespace FenraVio;
 
 internal static class Program
 {
     [STAThread]
-    public static void Main(string[] args) => BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+    public static void Main(string[] args)
+    {
+        Guard.Install();
+        // A second start for the same installation only brings the open window forward.
+        if (!OneWindow.Claim("FenraVio")) return;
+        try { BuildAvaloniaApp().StartWithClassicDesktopLifetime(args); }
+        catch (Exception error) { Guard.StartFailed(error); }
+        finally
+        {
+            OneWindow.Release();
+            Paths.DropSession();
+        }
+    }
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UsePlatformDetect();
 }

@@ -174,6 +174,9 @@ public sealed class Node
     public Dictionary<string, JsonElement> Parameters { get; set; } = [];
     public string Form { get; set; } = "";
     public List<Field> Fields { get; set; } = [];
+
+    /// <summary>One field to a row, however wide the form is.</summary>
+    public bool Squeeze { get; set; }
 }
 
 /// <summary>One control on an operation's form.</summary>
@@ -331,6 +334,14 @@ public sealed class Option
     public string Running { get; set; } = "";
     /// <summary>The newest version of this tool the catalogue knows.</summary>
     public string Newest { get; set; } = "";
+
+    /// <summary>Whether every word typed is in the option's name, its group (a chat's project)
+    /// or its key (a chat's id), whatever the case; nothing typed matches everything.</summary>
+    public bool Matches(string query) =>
+        query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).All(word =>
+            Name.Contains(word, StringComparison.CurrentCultureIgnoreCase)
+            || GroupName.Contains(word, StringComparison.CurrentCultureIgnoreCase)
+            || Key.Contains(word, StringComparison.CurrentCultureIgnoreCase));
 }
 
 /// <summary>A named combination of field values an operation offers.</summary>

@@ -39,7 +39,7 @@ public static class Paths
     /// while a development build keeps to its own directory.
     /// </remarks>
     public static bool Released { get; } = string.Equals(
-        Path.GetFullPath(AppContext.BaseDirectory).TrimEnd('\\'),
+        Path.GetFullPath(AppContext.BaseDirectory).TrimEnd('\\', '/'),
         Path.Combine(Root, "App"),
         StringComparison.OrdinalIgnoreCase);
 
@@ -57,7 +57,7 @@ public static class Paths
         get
         {
             // Tried in this order; the first file that exists wins.
-            foreach (string candidate in new[] { @"runtime\python.exe", @"runtime\python\python.exe" })
+            foreach (string candidate in new[] { Path.Combine("runtime", "python.exe"), Path.Combine("runtime", "python", "python.exe") })
             {
                 string path = Path.Combine(Root, candidate);
                 if (File.Exists(path)) return path;

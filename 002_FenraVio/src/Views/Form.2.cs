@@ -55,6 +55,7 @@ public sealed partial class Form
         var content = field.Kind switch
         {
             "radio" or "tabs" or "select" => Many(node, field) ? Dropdown(node, field) : Choice(node, field),
+            "checkboxes" or "multiselect" when OptionsOf(node, field) is var (rows, how) => Ticks(node, field, rows, how, 3),
             "number" => NumberBox(field),
             "textarea" or "markdown_editor" => TextBox(field, field.Rows > 0 ? field.Rows : 5),
             "profile_buttons" => Sets(node, field),

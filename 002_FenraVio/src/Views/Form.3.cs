@@ -58,6 +58,8 @@ public sealed partial class Form
         AutomationProperties.SetAutomationId(search, "find_" + field.Id);
         Button refresh = Refresh(node, field);
         refresh.Margin = new Thickness(10, 0, 2, 0);
+        // Only a list the console program gives can be asked again.
+        refresh.IsVisible = field.Dynamic;
         Grid.SetColumn(refresh, 1);
         TextBlock said = new() { Classes = { "note", "warn" }, TextWrapping = TextWrapping.Wrap, IsVisible = false, Margin = new Thickness(1, 6, 0, 0) };
         StackPanel lines = new();
@@ -73,15 +75,18 @@ public sealed partial class Form
         Flyout flyout = new() { Content = panel, Placement = PlacementMode.BottomEdgeAlignedLeft };
         flyout.FlyoutPresenterClasses.Add("dropdown");
         button.Flyout = flyout;
-        // Keys starting with "__" are marker rows; their names, one per line, are passed to every
-        // Choice row.
+        // Keys starting with "__" are marker rows; their names, one per line, are shown above the
+        // list (said) instead of as rows.
         string trouble = string.Join("\n", options.Where(option => !option.Header && option.Key.StartsWith("__", StringComparison.Ordinal)).Select(option => option.Name));
+        // What the user picks lives in the page's values; the face follows them (the watch below).
+        void Choose(string key) => _values.Choose(field, key);
         void Fill(string search)
         {
             lines.Children.Clear();
             string query = search.Trim();
             int matches = 0;
-            foreach (Option option in options)
+            // Keyless first, then pinned, then the rest; marker rows stay out of the list.
+            foreach (Option option in DropdownOrder(options))
             {
                 if (option.Header)
                 {
@@ -97,7 +102,7 @@ public sealed partial class Form
                 // full total.
                 if (matches <= 250)
                 {
-                    lines.Children.Add(Estimation.Choice(option, field, face, said, trouble, () => flyout.Hide(), Fill));
+                    lines.Children.Add(Estimation.Choice(option, field, Choose, () => flyout.Hide()));
                 }
             }
             if (matches > 250)
@@ -117,21 +122,6 @@ public sealed partial class Form
             search.Watermark = choices > 250 ? Lang.T("поиск среди") + " " + choices : Lang.T("поиск по списку");
             lines.Children.Add(new TextBlock { Text = Lang.T("найти") + "  (Ctrl+F)", Classes = { "count" }, Foreground = Tones.Muted.Ink, Margin = new Thickness(2, 0, 0, 2) });
             lines.Children.Add(new Grid { Children = { new TextBlock { Text = Lang.T("Выберите новый драйвер"), Classes = { "note" } }, new TextBlock { Text = ". . .", Classes = { "note" }, Margin = new Thickness(14, 0), Padding = new Thickness(0, 2, 16, 2), Opacity = 0.35 } }, [ToolTip.TipProperty] = Lang.T("Выберите новый драйвер") + "\n" + Lang.T("Ctrl+F — поиск по списку") });
-            Choice current = new(field.Value, options.Where(option => !option.Header).Select(option => option.Name).ToList());
-            current.Choose = value =>
-            {
-                bool skip = value.StartsWith("__skip__", StringComparison.Ordinal);
-                // A "__" key shows only the text after its second "__": "__ab__Name" gives IndexOf
-                // 4, plus 2, so "Name".
-                face.Text = skip
-                    ? Lang.T("оставить текущий драйвер")
-                    : Context.Withhold(options.FirstOrDefault(option => option.Name == value)?.EmptyText ?? "", value.StartsWith("__", StringComparison.Ordinal) ? value[(value.IndexOf("__", 2, StringComparison.Ordinal) + 2)..] : value);
-                // A skip stores the "__skip__" marker itself, not the chosen value, and sets the
-                // empty text to the keep-current wording.
-                field.Value = skip ? "__skip__" : value;
-                field.EmptyValue = skip ? Lang.T("оставить текущий драйвер") : "";
-            };
-            Estimation.Choice(current, field, face, said, trouble, () => flyout.Hide());
             if (lines.Children.FirstOrDefault() is ListBoxItem first)
             {
                 first.IsSelected = true;
@@ -143,7 +133,7 @@ public sealed partial class Form
         flyout.Opening += (_, _) =>
         {
             // An empty list means this is the first opening, or no row has ever matched; then the
-            // full Open adds the hints and sets up the current choice.
+            // full Open adds the hints.
             if (lines.Children.Count == 0)
             {
                 Open();
@@ -162,7 +152,7 @@ public sealed partial class Form
         // Opening runs before the popup is shown, so focus is set again once it is open.
         flyout.Opened += (_, _) => search.Focus();
         bool? muted = null;
-        Watch(field, () => Estimation.Choice(new Choice(field.Value, new List<string>()), field, face, said, trouble, () => flyout.Hide()));
+        Watch(field, () => Estimation.Choice(field, _values.Get(field), options, face, said, trouble));
         return button;
     }
 
@@ -213,6 +203,20 @@ public sealed partial class Form
         }
         Load();
         return host;
+
+        // One row of fields: one cell, or two side by side.
+        Control Line((int start, int columns) row)
+        {
+            Grid line = new() { Margin = new Thickness(0, 0, 0, 6) };
+            for (int column = 0; column < row.columns; column++)
+            {
+                line.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+                Control cell = Cell(node, known[row.start + column].field);
+                Grid.SetColumn(cell, column);
+                line.Children.Add(cell);
+            }
+            return line;
+        }
     }
 
     /// <summary>
@@ -224,7 +228,7 @@ public sealed partial class Form
     /// Кнопки под описанием выбранного места на экране установки: одна под каждое действие, которое есть:
     /// установщик, zip или страница загрузки.
     /// </summary>
-    private Control? CardButtons(Option option)
+    private Control? CardButtons(Field field, Option option)
     {
         // Null means the card shows no button row at all.
         if (!option.Installer && !option.Archive && !option.Page)
@@ -243,8 +247,8 @@ public sealed partial class Form
             {
                 return;
             }
-            // _currentFieldId is read when the button is clicked, not when the card is built.
-            Control face = Buttons.Named(icon, tone, 17, said, () => CardPressed?.Invoke(_currentFieldId, option));
+            // The button reports the field of its own card.
+            Control face = Buttons.Named(icon, tone, 17, said, () => CardPressed?.Invoke(field.Id, option));
             // Only the first button has no left margin, so the gaps fall between buttons.
             Button button = new() { Classes = { "tone" }, [ToolTip.TipProperty] = Lang.T(said), MinWidth = 0, Width = 36, Height = 32, Padding = new Thickness(0), Margin = row.Children.Count == 0 ? new Thickness(0) : new Thickness(4, 0, 0, 0), Content = face };
             Tinting.Size(face, 16, 1.5);

@@ -205,7 +205,7 @@ public sealed partial class Form
             ticks.Add((tick, child.Key));
             var tile = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
             tile.Children.Add(tick);
-            var tools = versions ? VersionButtons(field, child, names) : CardButtons(child);
+            var tools = versions ? VersionButtons(field, child, names) : CardButtons(field, child);
             if (tools != null)
             {
                 Grid.SetColumn(tools, 1);
@@ -379,11 +379,43 @@ public sealed partial class Form
             Arrange();
         }
 
-        // TEMP PLACEHOLDER (H-form)
-        void Changed(object? sender, Avalonia.Interactivity.RoutedEventArgs e) { }
-        void Load() { }
-        string Count() => "";
-        Control All(string label, string tip, bool on) => new Button();
+        // The ticked keys go to the store in the order of the cards.
+        void Write(ICollection<string> keys) =>
+            _values.Set(field, string.Join(Values.ListSeparator, ticks.Select(pair => pair.Key).Where(keys.Contains)));
+
+        void Changed(object? sender, Avalonia.Interactivity.RoutedEventArgs e) =>
+            Write(ticks.Where(pair => pair.Tick.IsChecked == true).Select(pair => pair.Key).ToList());
+
+        void Load()
+        {
+            var picked = _values.Picked(field);
+            foreach (var (tick, key) in ticks) tick.IsChecked = picked.Contains(key);
+        }
+
+        string Count()
+        {
+            var picked = _values.Picked(field);
+            return $"{ticks.Count(pair => picked.Contains(pair.Key))} / {ticks.Count}";
+        }
+
+        // Ticks or unticks only the cards in sight; hidden cards keep their ticks.
+        Control All(string label, string tip, bool on)
+        {
+            var button = new Button { Classes = { "small" }, Content = Lang.T(label), VerticalAlignment = VerticalAlignment.Center };
+            ToolTip.SetTip(button, Lang.T(tip));
+            AutomationProperties.SetAutomationId(button, (on ? "all_" : "none_") + field.Id);
+            button.Click += (_, _) =>
+            {
+                var picked = _values.Picked(field);
+                foreach (var face in faces.Where(face => face.Card.IsVisible))
+                {
+                    if (on) picked.Add(face.Option.Key);
+                    else picked.Remove(face.Option.Key);
+                }
+                Write(picked);
+            };
+            return button;
+        }
     }
 
     /// <summary>
@@ -394,7 +426,8 @@ public sealed partial class Form
     private Control Sets(Node node, Field field)
     {
         var row = new WrapPanel { Orientation = Orientation.Horizontal };
-        foreach (var preset in field.Presets.Where(FenraVio.Core.Presets.Exists))
+        // A preset with visible_when shows only while the form meets it (Build rebuilds on its keys).
+        foreach (var preset in field.Presets.Where(preset => FenraVio.Core.Presets.Exists(preset) && InSight(preset.VisibleWhen)))
         {
             var (star, title) = Starred(preset.Name);
             object label = star

@@ -37,6 +37,7 @@ public sealed partial class Form
     {
         _values = values;
         _rebuild = rebuild;
+        Presets.Carried += Carry;
         _values.Changed += _heard = id =>
         {
             if (_shaping.Contains(id))
@@ -59,7 +60,11 @@ public sealed partial class Form
         };
     }
 
-    public void Detach() => _values.Changed -= _heard;
+    public void Detach()
+    {
+        _values.Changed -= _heard;
+        Presets.Carried -= Carry;
+    }
 
     public void Forget()
     {
@@ -340,7 +345,7 @@ public sealed partial class Form
     {
         bool Heads(Field field) =>
             field.Kind is "radio" or "select"
-            && field.View != "dropdown"
+            && !Many(node, field)
             && field.Name.Length > 0;
 
         // The left column takes the larger half: 5 fields split 3 and 2, 1 field stays alone with

@@ -159,7 +159,9 @@ public static class Tones
         IBrush Wash, IBrush WashOver, IBrush WashOn,
         IBrush BoxRim, IBrush Box, IBrush Fill, IBrush FillRim, IBrush Ink)
     {
-        public IBrush Some => WashOver; // TEMP
+        /// <summary>The wash under the pointer.</summary>
+        public IBrush Some => WashOver;
     }
-    public static Look Muted => Of("default"); // TEMP
+    /// <summary>The default tone with the theme's muted text colour for its ink.</summary>
+    public static Look Muted => Of("default") with { Ink = new SolidColorBrush(Theme("TextMuted", "#8a979f")) };
 }
