@@ -143,7 +143,7 @@ public class App : Application
 
             // Inputs and buttons: Fluent draws them; these set their size and the palette's accents.
             Of(x => x.OfType<TextBox>().Class("masks"), (TextBox.FontFamilyProperty, "FontGrid"), (TextBox.FontSizeProperty, "FontLog")),
-            Of(x => x.OfType<Button>().Class("tool"), (Button.PaddingProperty, new Thickness(5)), (Layoutable.MinWidthProperty, 0.0), (Layoutable.WidthProperty, 28.0), (Layoutable.HeightProperty, 24.0),
+            Of(x => x.OfType<Button>().Class("tool"), (Button.PaddingProperty, new Thickness(6, 4)), (Layoutable.MinWidthProperty, 28.0), (Layoutable.HeightProperty, 24.0),
                 (Button.HorizontalContentAlignmentProperty, HorizontalAlignment.Center), (Button.VerticalContentAlignmentProperty, VerticalAlignment.Center)),
             Of(x => x.OfType<Button>().Class("small"), (Button.PaddingProperty, new Thickness(8, 2)), (Layoutable.MinHeightProperty, 24.0), (Button.FontSizeProperty, 11.0), (Button.VerticalContentAlignmentProperty, VerticalAlignment.Center)),
             Of(x => x.Is<Button>().Class("burn"), (Button.ForegroundProperty, "LogBad")),

@@ -295,8 +295,11 @@ public partial class MainWindow
         foreach (var node in nodes)
         {
             var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-            if (node.Sign.Length > 0) content.Children.Add(Icons.Sign(node.Sign));
-            content.Children.Add(new TextBlock { Text = node.Name, VerticalAlignment = VerticalAlignment.Center });
+            content.Children.Add(Icons.Sign(node.Sign));
+            // A tool button beside the folder boxes is its icon alone, so the boxes keep their width;
+            // its name goes into the tip.
+            if (cssClass != "tool") content.Children.Add(new TextBlock { Text = node.Name, VerticalAlignment = VerticalAlignment.Center });
+            var tip = cssClass == "tool" ? string.Join("\n", new[] { node.Name, node.Tip }.Where(text => text.Length > 0)) : node.Tip;
             var button = new Button { Classes = { cssClass }, Content = content, Margin = new Thickness(4, 0, 0, 0) };
             if (cssClass == "tone")
             {
@@ -306,7 +309,7 @@ public partial class MainWindow
                 button.Foreground = look.Ink;
             }
             if (node.Dangerous) button.Classes.Add("burn");
-            if (node.Tip.Length > 0) ToolTip.SetTip(button, node.Tip);
+            if (tip.Length > 0) ToolTip.SetTip(button, tip);
             button.Click += (_, _) => _ = RunNode(node);
             host.Children.Add(button);
         }

@@ -1,0 +1,137 @@
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using FenraVio.Core;
+using Xunit;
+
+namespace FenraVio.Tests;
+
+/// <summary>The window as the program joins it, over the stand-in console program.</summary>
+public class WindowTests
+{
+    /// <summary>Waits on the UI thread until the window has done what `done` looks for.</summary>
+    internal static async Task Until(Func<bool> done, double seconds = 30)
+    {
+        var end = DateTime.Now.AddSeconds(seconds);
+        while (!done())
+        {
+            if (DateTime.Now > end) throw new TimeoutException("the window did not get there in time");
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+    }
+
+    /// <summary>The window, shown and with its catalogue drawn.</summary>
+    internal static async Task<MainWindow> Opened()
+    {
+        var window = new MainWindow();
+        window.Show();
+        await Until(() => Named<Panel>(window, "PageRow").Children.Count > 0);
+        return window;
+    }
+
+    internal static T Named<T>(MainWindow window, string name) where T : Control => window.FindControl<T>(name)!;
+
+    internal static T ById<T>(Control root, string id) where T : Control =>
+        root.GetLogicalDescendants().OfType<T>().First(control => AutomationProperties.GetAutomationId(control) == id);
+
+    internal static void Click(Control button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    static TextBlock Text(MainWindow window, string name) => Named<TextBlock>(window, name);
+
+    static Button Action(MainWindow window, string name) =>
+        Named<WrapPanel>(window, "ActionButtons").Children.OfType<Button>()
+            .First(button => button.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == name));
+
+    static void Choose(MainWindow window, string row, int index) => Click(Named<Panel>(window, row).GetLogicalDescendants().OfType<ToggleButton>().ElementAt(index));
+
+    [AvaloniaFact]
+    public async Task W2_sections_and_pages_show_their_cards_and_operations()
+    {
+        var window = await Opened();
+        Choose(window, "SectionRow", 1);
+        Assert.Equal(3, Named<Panel>(window, "PageRow").Children.Count);
+        Assert.Equal("Переключатели", Text(window, "ActionTitle").Text);
+        Choose(window, "SectionRow", 0);
+        Choose(window, "PageRow", 1);
+        await Until(() => Text(window, "ActionTitle").Text == "Проверка");
+        // The pick card shows the form of the operation chosen on it.
+        var page = Named<Panel>(window, "PageHost");
+        Assert.DoesNotContain(page.GetLogicalDescendants().OfType<Control>(), control => AutomationProperties.GetAutomationId(control) == "field_upper");
+        Click(page.GetLogicalDescendants().OfType<ToggleButton>().First(button => button.Content as string == "SHA-256"));
+        await Until(() => page.GetLogicalDescendants().OfType<Control>().Any(control => AutomationProperties.GetAutomationId(control) == "field_upper"));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task W5_a_run_copies_logs_its_lines_and_its_outcome_and_applies_field_updates()
+    {
+        var source = Directory.CreateTempSubdirectory().FullName;
+        var target = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(source, "a.txt"), "alpha");
+        var window = await Opened();
+        Named<TextBox>(window, "SourceBox").Text = source;
+        Named<TextBox>(window, "TargetBox").Text = target;
+        Click(Action(window, "Копировать"));
+        await Until(() => Text(window, "OutcomeText").Text == "готово");
+        Assert.Equal("alpha", File.ReadAllText(Path.Combine(target, "a.txt")));
+        Assert.Contains("a.txt", window.FindControl<StackPanel>("LogPages")!.GetLogicalDescendants().OfType<TextBlock>().Select(block => block.Inlines!.Text).Aggregate("", string.Concat));
+
+        Choose(window, "PageRow", 1);
+        Click(Action(window, "Сделать метку"));
+        await Until(() => Text(window, "OutcomeText").Text == "готово" && ById<TextBox>(Named<Panel>(window, "PageHost"), "field_stamp").Text is { Length: > 0 });
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task W6_stop_ends_the_run_as_stopped()
+    {
+        var window = await Opened();
+        Choose(window, "PageRow", 2);
+        Click(Action(window, "Долгий запуск"));
+        await Until(() => Named<ProgressBar>(window, "ProgressBar").Value > 0);
+        Click(Named<Button>(window, "StopButton"));
+        await Until(() => Text(window, "OutcomeText").Text == "остановлено");
+        Assert.False(Named<Button>(window, "StopButton").IsVisible);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task W7_the_state_page_shows_the_switch_standing_and_reads_it_again_after_a_run()
+    {
+        var window = await Opened();
+        Choose(window, "SectionRow", 1);
+        var page = Named<Panel>(window, "PageHost");
+        string Standing() => page.GetLogicalDescendants().OfType<TextBlock>().FirstOrDefault(text => text.Classes.Contains("badge"))?.Text ?? "";
+        await Until(() => Standing().Length > 0);
+        var before = Standing();
+        Click(Action(window, before == "ON" ? "Выключить" : "Включить"));
+        await Until(() => Standing() is { Length: > 0 } now && now != before);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task W11_an_smb_login_is_saved_listed_and_forgotten()
+    {
+        var window = await Opened();
+        Choose(window, "SectionRow", 1);
+        Choose(window, "PageRow", 2);
+        var page = Named<Panel>(window, "PageHost");
+        await Until(() => page.GetLogicalDescendants().OfType<Control>().Any(control => AutomationProperties.GetAutomationId(control) == "smb_computer_login"));
+        ById<TextBox>(page, "smb_computer_login").Text = "PC7";
+        ById<TextBox>(page, "smb_user_login").Text = "tester";
+        Click(ById<Button>(page, "smb_save_login"));
+        ToggleButton? Record() => page.GetLogicalDescendants().OfType<ToggleButton>()
+            .FirstOrDefault(button => AutomationProperties.GetAutomationId(button)?.StartsWith("smb_login_") == true && (button.Content as string)?.Contains("PC7") == true);
+        bool Listed() => Record() is not null;
+        await Until(Listed);
+        Click(Record()!);
+        Click(ById<Button>(page, "smb_forget_login"));
+        await Until(() => !Listed());
+        window.Close();
+    }
+}
