@@ -130,7 +130,7 @@ public partial class MainWindow
         ShowClock();
         _ticker.Start();
         Say(Lang.F("Идёт: {0}", node.Name));
-        Log("[окно] " + line);
+        Log(Lang.T("[окно]") + " " + line);
 
         var info = new ProcessStartInfo(launch.Exe) { WorkingDirectory = Paths.Root };
         foreach (var word in launch.Args) info.ArgumentList.Add(word);

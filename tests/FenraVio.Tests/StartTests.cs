@@ -15,4 +15,13 @@ public class StartTests
                      "SourceBox", "TargetBox", "FolderTools", "LogPages", "CommandBox", "StatusText", "ProgressBar", "StopButton", "SheetHost" })
             Assert.NotNull(window.FindControl<Avalonia.Controls.Control>(name) ?? (object?)window.FindNameScope()?.Find(name));
     }
+
+    [Fact]
+    public void A_second_claim_for_the_same_installation_is_refused()
+    {
+        Assert.True(Core.OneWindow.Claim("FenraVio.Tests"));
+        var second = Task.Run(() => Core.OneWindow.Claim("FenraVio.Tests")).Result;
+        Core.OneWindow.Release();
+        Assert.False(second);
+    }
 }

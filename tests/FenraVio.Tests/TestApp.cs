@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(FenraVio.Tests.TestApp))]
+// One window at a time: the language, the theme and the settings file are the whole program's.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace FenraVio.Tests;
 

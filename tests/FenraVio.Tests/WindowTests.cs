@@ -134,4 +134,15 @@ public class WindowTests
         await Until(() => !Listed());
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task W12_english_names_the_catalogue_from_its_own_english_texts()
+    {
+        var window = await Opened();
+        Click(Named<ToggleButton>(window, "LangEn"));
+        Assert.Equal("Copy", Text(window, "ActionTitle").Text);
+        Click(Named<ToggleButton>(window, "LangRu"));
+        Assert.Equal("Копирование", Text(window, "ActionTitle").Text);
+        window.Close();
+    }
 }
