@@ -140,7 +140,7 @@ public sealed partial class Form
         }
     }
 
-    public Control Build(Node node, out Control? bands) => Build(node, node.Fields, out bands);
+    public Control Build(Node node, out Control? bands) => Build(node, node.Fields.Where(field => field.Drawn).ToList(), out bands);
 
     /// <summary>
     /// Every field of the node is learned and scanned for shaping keys, even when only a subset is
