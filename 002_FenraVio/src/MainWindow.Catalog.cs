@@ -1,10 +1,11 @@
 #nullable enable
 
-using System.Globalization;
 using Avalonia;
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Threading;
 using FenraVio.Core;
@@ -43,7 +44,7 @@ public partial class MainWindow
         {
             if (_page is null) return;
             _store.Of(_page).Reset(_page.Operations().SelectMany(node => node.Fields));
-            ShowPage();
+            QueueRedraw();
         };
         // Lists kept for a while go stale on their own: the timer drops them and the page asks
         // again.
@@ -53,6 +54,14 @@ public partial class MainWindow
             if (_forms.Values.Aggregate(false, (dropped, form) => form.DropExpiredLists() | dropped)) QueueRedraw();
         };
         expiry.Start();
+        Closed += (_, _) =>
+        {
+            expiry.Stop();
+            foreach (var form in _forms.Values) form.Detach();
+        };
+        // Lists are keyed by the folders, so a folder typed in asks them again.
+        Find<TextBox>("SourceBox").LostFocus += (_, _) => QueueRedraw();
+        Find<TextBox>("TargetBox").LostFocus += (_, _) => QueueRedraw();
         Lang.Follow(Find<TextBlock>("StatusText"));
         Lang.Follow(Find<TextBlock>("CardsNote"));
     }
@@ -118,12 +127,26 @@ public partial class MainWindow
         Dispatcher.UIThread.Post(() =>
         {
             _redrawQueued = false;
+            // A rebuild makes new controls: the field being typed in keeps the focus and its caret,
+            // and the page keeps its scroll.
+            var focused = FocusManager?.GetFocusedElement() as Control;
+            var id = focused is null ? null : AutomationProperties.GetAutomationId(focused);
+            var caret = (focused as TextBox)?.CaretIndex ?? 0;
+            var host = Find<Panel>("PageHost");
+            var offset = host.Children.OfType<ScrollViewer>().FirstOrDefault()?.Offset;
             ShowPage();
-            Lang.Walk(Find<Control>("PageHost"));
+            Lang.Walk(host);
+            Dispatcher.UIThread.Post(() =>
+            {
+                if (offset is { } kept && host.Children.OfType<ScrollViewer>().FirstOrDefault() is { } scroll) scroll.Offset = kept;
+                if (id is { Length: > 0 } && host.GetLogicalDescendants().OfType<Control>().FirstOrDefault(control => AutomationProperties.GetAutomationId(control) == id) is { } again)
+                {
+                    again.Focus();
+                    if (again is TextBox box) box.CaretIndex = caret;
+                }
+            }, DispatcherPriority.Loaded);
         });
     }
-
-    static string Upper(string text) => text.ToUpper(CultureInfo.CurrentCulture);
 
     /// <summary>A switch button like the section buttons: its text in capitals, checked while
     /// it is the chosen one.</summary>
@@ -134,7 +157,7 @@ public partial class MainWindow
             Classes = { "switch", "section" },
             HorizontalAlignment = HorizontalAlignment.Stretch,
             IsChecked = on,
-            Content = new TextBlock { Text = Upper(text), Classes = { "sectionname" }, HorizontalAlignment = HorizontalAlignment.Center }
+            Content = new TextBlock { Text = Form.Upper(text), Classes = { "sectionname" }, HorizontalAlignment = HorizontalAlignment.Center }
         };
         if (tip.Length > 0) ToolTip.SetTip(plate, tip);
         // The chosen state comes from the catalogue, not from the toggle's own flip.
@@ -146,14 +169,14 @@ public partial class MainWindow
     {
         var row = new EvenRow { Spacing = 6 };
         foreach (var section in _described!.Layout.Sections)
-            row.Children.Add(Plate(section.Name, section.Line, section == _section, () =>
+            row.Children.Add(Plate(section.Name, section.Line, section == _section, async () =>
             {
                 _section = section;
                 _page = section.Pages.FirstOrDefault();
                 ShowSections();
                 ShowPage();
                 Lang.Walk(this);
-                if (_page is not null) _ = ReadState(_page);
+                if (_page is not null) await ReadState(_page);
             }));
         var host = Find<Grid>("SectionRow");
         host.Children.Clear();
@@ -166,12 +189,12 @@ public partial class MainWindow
         var pageRow = Find<EvenRow>("PageRow");
         pageRow.Children.Clear();
         foreach (var page in _section?.Pages ?? [])
-            pageRow.Children.Add(Plate(page.Name, page.Line, page == _page, () =>
+            pageRow.Children.Add(Plate(page.Name, page.Line, page == _page, async () =>
             {
                 _page = page;
                 ShowPage();
                 Lang.Walk(this);
-                _ = ReadState(page);
+                await ReadState(page);
             }));
 
         var host = Find<Panel>("PageHost");
@@ -200,7 +223,7 @@ public partial class MainWindow
         foreach (var card in _page.Cards)
         {
             if (card.BlockName.Length > 0 && card.BlockName != block)
-                body.Children.Add(new TextBlock { Classes = { "grp" }, Text = Upper(card.BlockName), Margin = new Thickness(2, 6, 0, 0) });
+                body.Children.Add(new TextBlock { Classes = { "grp" }, Text = Form.Upper(card.BlockName), Margin = new Thickness(2, 6, 0, 0) });
             block = card.BlockName;
             body.Children.Add(Card(card, form, state, bands));
         }
@@ -225,12 +248,12 @@ public partial class MainWindow
             Catalog = _described!,
             Folders = () => (Source, Target),
             // A card button runs the operation that owns the list for its one option.
-            CardPressed = (field, option) =>
+            CardPressed = async (field, option) =>
             {
                 if (page.Operations().FirstOrDefault(node => node.Fields.Any(each => each.Id == field)) is { } owner)
-                    _ = RunNode(owner, field, option.Key);
+                    await RunNode(owner, field, option.Key);
             },
-            VersionPressed = (list, action, option, field) => _ = Fetch(action, option, field),
+            VersionPressed = async (_, action, option, field) => await Fetch(action, option, field),
         };
     }
 
@@ -240,7 +263,7 @@ public partial class MainWindow
         var stack = new StackPanel { Spacing = 6 };
         var head = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         if (card.Icon.Length > 0) head.Children.Add(Icons.Sign(card.Icon));
-        head.Children.Add(new TextBlock { Classes = { "cardtitle" }, Text = Upper(card.Name), VerticalAlignment = VerticalAlignment.Center });
+        head.Children.Add(new TextBlock { Classes = { "cardtitle" }, Text = Form.Upper(card.Name), VerticalAlignment = VerticalAlignment.Center });
         if (card.State.Length > 0 && state is not null && state.Switches.TryGetValue(card.State, out var standing))
             head.Children.Add(Standing(standing));
         stack.Children.Add(head);
@@ -275,7 +298,7 @@ public partial class MainWindow
     static Control Standing(Standing standing)
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
-        row.Children.Add(new TextBlock { Classes = { "badge" }, Text = Upper(standing.Is) });
+        row.Children.Add(new TextBlock { Classes = { "badge" }, Text = Form.Upper(standing.Is) });
         foreach (var (text, kind) in new[] { (standing.Detail, "note"), (standing.Pending, "warn"), (standing.Note, "note") })
             if (text.Length > 0) row.Children.Add(new TextBlock { Classes = { "note", kind }, Text = text, VerticalAlignment = VerticalAlignment.Center });
         return row;
@@ -310,7 +333,8 @@ public partial class MainWindow
             }
             if (node.Dangerous) button.Classes.Add("burn");
             if (tip.Length > 0) ToolTip.SetTip(button, tip);
-            button.Click += (_, _) => _ = RunNode(node);
+            // Async handlers hand a failure to the dispatcher, where Guard shows it.
+            button.Click += async (_, _) => await RunNode(node);
             host.Children.Add(button);
         }
     }

@@ -73,47 +73,59 @@ public partial class MainWindow
             Say(Lang.T("Операция уже идёт: дождитесь её конца или остановите."));
             return;
         }
-        var values = _store.Of(node.Page);
-        values.Learn(node.Fields);
-        var form = node.Page is null ? null : FormOf(node.Page);
-        // Only the list a card button runs for carries its one option, so the minimum is not asked there.
-        if (list.Length == 0 && values.TooFew(node, field => form?.InSight(field) ?? true) is { } few)
+        // Busy from the first click, so a second click during the check does not start it twice.
+        _busy = true;
+        var started = false;
+        try
         {
-            Say(Lang.F("Отметьте хотя бы {0}: {1}", few.MinSelected, Form.NameOf(few)));
-            Toast.Show(this, Lang.F("Отметьте хотя бы {0}: {1}", few.MinSelected, Form.NameOf(few)));
-            return;
+            var values = _store.Of(node.Page);
+            values.Learn(node.Fields);
+            var form = node.Page is null ? null : FormOf(node.Page);
+            // Only the list a card button runs for carries its one option, so the minimum is not asked there.
+            if (list.Length == 0 && values.TooFew(node, field => form?.InSight(field) ?? true) is { } few)
+            {
+                var why = Lang.F("Отметьте хотя бы {0}: {1}", few.MinSelected, Form.NameOf(few));
+                Say(why);
+                Toast.Show(this, why);
+                return;
+            }
+            var json = values.ForDoor(node, list, only);
+            var source = Source;
+            target ??= Target;
+            Say(Lang.F("Проверяю: {0}", node.Name));
+            var check = await Door.Check(node.Id, json, source, target);
+            if (!check.Ok)
+            {
+                var error = check.Error.Length > 0 ? check.Error : Lang.T("проверка не пропустила операцию");
+                Say(Lang.F("Не запущено: {0}", error));
+                Log("[ERROR] " + error);
+                return;
+            }
+            var secrets = node.Fields.Where(field => field.Password).Select(field => field.Id).ToHashSet();
+            var line = Door.RunLine(node.Id, source, target, values.ChangedOf(node, list, only), secrets);
+            if (check.Ask && !await Confirm(check, line))
+            {
+                Say(Lang.T("Отменено."));
+                return;
+            }
+            Remember();
+            if (Door.Prepare(json) is { Length: > 0 } trouble)
+            {
+                Say(Lang.F("Не запущено: {0}", trouble));
+                return;
+            }
+            started = true;
+            await Run(node, values, line, Door.Run(node.Id, source, target));
         }
-        var json = values.ForDoor(node, list, only);
-        var source = Source;
-        target ??= Target;
-        Say(Lang.F("Проверяю: {0}", node.Name));
-        var check = await Door.Check(node.Id, json, source, target);
-        if (!check.Ok)
+        finally
         {
-            var why = check.Error.Length > 0 ? check.Error : Lang.T("проверка не пропустила операцию");
-            Say(Lang.F("Не запущено: {0}", why));
-            Log("[ERROR] " + why);
-            return;
+            // Run lets go of the flag itself when it ends; an operation that never started does here.
+            if (!started) _busy = false;
         }
-        var secrets = node.Fields.Where(field => field.Password).Select(field => field.Id).ToHashSet();
-        var line = Door.RunLine(node.Id, source, target, values.ChangedOf(node, list, only), secrets);
-        if (check.Ask && !await Confirm(check, line))
-        {
-            Say(Lang.T("Отменено."));
-            return;
-        }
-        Remember();
-        if (Door.Prepare(json) is { Length: > 0 } trouble)
-        {
-            Say(Lang.F("Не запущено: {0}", trouble));
-            return;
-        }
-        await Run(node, values, line, Door.Run(node.Id, source, target));
     }
 
     async Task Run(Node node, Values values, string line, Launch launch)
     {
-        _busy = true;
         _killed = false;
         _stopAsked = null;
         _finished = null;

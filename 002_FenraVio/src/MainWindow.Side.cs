@@ -178,6 +178,7 @@ public partial class MainWindow
         Find<TextBox>(source ? "SourceBox" : "TargetBox").Text = folder;
         Record(source, folder);
         _settings.Save();
+        QueueRedraw();
     }
 
     async Task PickFolder(bool source)

@@ -93,12 +93,10 @@ public partial class MainWindow
         Dispatcher.UIThread.Post(() => Find<ScrollViewer>("LogScroll").ScrollToEnd(), DispatcherPriority.Background);
     }
 
-    /// <summary>The ANSI colour table the console program prints with: 30–37 and 90–97.</summary>
-    static readonly string[] AnsiColours =
-    [
-        "#1e1e1e", "#e06c75", "#98c379", "#e5c07b", "#61afef", "#c678dd", "#56b6c2", "#d0d0d0",
-        "#7f848e", "#ff7b86", "#b5e890", "#ffd580", "#82c4ff", "#e099f0", "#7fd6e0", "#ffffff"
-    ];
+    /// <summary>The theme's log colours for the eight ANSI colours (30–37, and 90–97 alike), so a
+    /// coloured line stays legible in every theme: black, red, green, yellow, blue, magenta, cyan,
+    /// white.</summary>
+    static readonly string[] AnsiKeys = ["LogMuted", "LogBad", "LogGood", "LogWarn", "LogHead", "LogHead", "LogHead", "LogPlain"];
 
     /// <summary>A line cut into runs by its ANSI codes; text with no code of its own keeps the
     /// line's tone.</summary>
@@ -121,10 +119,10 @@ public partial class MainWindow
                 else if (n == 4) hue = hue with { Underline = true };
                 else if (n == 22) hue = hue with { Bold = false };
                 else if (n == 24) hue = hue with { Underline = false };
-                else if (n == 39) hue = hue with { Own = null };
-                else if (n is >= 30 and <= 37) hue = hue with { Own = Color.Parse(AnsiColours[n - 30]) };
-                else if (n is >= 90 and <= 97) hue = hue with { Own = Color.Parse(AnsiColours[n - 90 + 8]) };
-                // 38;2;r;g;b is a colour of its own; 38;5;n takes the first sixteen of the table.
+                else if (n == 39) hue = hue with { Key = key, Own = null };
+                else if (n is >= 30 and <= 37) hue = hue with { Key = AnsiKeys[n - 30], Own = null };
+                else if (n is >= 90 and <= 97) hue = hue with { Key = AnsiKeys[n - 90], Own = null };
+                // 38;2;r;g;b is a colour of its own; 38;5;n reads its first sixteen as the eight above.
                 else if (n == 38 && i + 4 < numbers.Count && numbers[i + 1] == 2)
                 {
                     hue = hue with { Own = Color.FromRgb((byte)numbers[i + 2], (byte)numbers[i + 3], (byte)numbers[i + 4]) };
@@ -132,7 +130,7 @@ public partial class MainWindow
                 }
                 else if (n == 38 && i + 2 < numbers.Count && numbers[i + 1] == 5)
                 {
-                    if (numbers[i + 2] < 16) hue = hue with { Own = Color.Parse(AnsiColours[numbers[i + 2]]) };
+                    if (numbers[i + 2] < 16) hue = hue with { Key = AnsiKeys[numbers[i + 2] % 8], Own = null };
                     i += 2;
                 }
             }

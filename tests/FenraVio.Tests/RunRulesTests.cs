@@ -15,7 +15,6 @@ public class RunRulesTests
     [InlineData("===== FAILED: no", LogTone.Bad)]
     [InlineData("===== STOPPED: asked", LogTone.Warn)]
     [InlineData("===== Copy", LogTone.Head)]
-    [InlineData("----------", LogTone.Head)]
     [InlineData("[1/3] step", LogTone.Head)]
     [InlineData("  [ERROR] indented", LogTone.Plain)]
     [InlineData("[OK] copied", LogTone.Good)]
@@ -47,12 +46,11 @@ public class RunRulesTests
     [Fact]
     public void Ansi_codes_colour_their_runs_and_a_reset_gives_the_line_its_tone_back()
     {
-        var parts = MainWindow.Hues("\x1b[1;32m[OK]\x1b[0m copied \x1b[38;2;1;2;3mown\x1b[39m end", "LogGood");
-        Assert.Equal(["[OK]", " copied ", "own", " end"], parts.Select(part => part.Text));
-        Assert.True(parts[0].Hue.Bold);
-        Assert.NotNull(parts[0].Hue.Own);
-        Assert.Equal(new Hue("LogGood", null), parts[1].Hue);
+        var parts = MainWindow.Hues("\x1b[1;31m[ERR]\x1b[0m copied \x1b[38;2;1;2;3mown\x1b[39m end", "LogPlain");
+        Assert.Equal(["[ERR]", " copied ", "own", " end"], parts.Select(part => part.Text));
+        Assert.Equal(new Hue("LogBad", null, Bold: true), parts[0].Hue);
+        Assert.Equal(new Hue("LogPlain", null), parts[1].Hue);
         Assert.Equal(Color.FromRgb(1, 2, 3), parts[2].Hue.Own);
-        Assert.Equal(new Hue("LogGood", null), parts[3].Hue);
+        Assert.Equal(new Hue("LogPlain", null), parts[3].Hue);
     }
 }

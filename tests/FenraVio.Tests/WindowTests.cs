@@ -76,10 +76,14 @@ public class WindowTests
         var window = await Opened();
         Named<TextBox>(window, "SourceBox").Text = source;
         Named<TextBox>(window, "TargetBox").Text = target;
+        // A second click while the first is being checked starts nothing.
+        Click(Action(window, "Копировать"));
         Click(Action(window, "Копировать"));
         await Until(() => Text(window, "OutcomeText").Text == "готово");
         Assert.Equal("alpha", File.ReadAllText(Path.Combine(target, "a.txt")));
-        Assert.Contains("a.txt", window.FindControl<StackPanel>("LogPages")!.GetLogicalDescendants().OfType<TextBlock>().Select(block => block.Inlines!.Text).Aggregate("", string.Concat));
+        var log = window.FindControl<StackPanel>("LogPages")!.GetLogicalDescendants().OfType<TextBlock>().Select(block => block.Inlines!.Text).Aggregate("", string.Concat);
+        Assert.Contains("a.txt", log);
+        Assert.Single(log.Split("--operation copy_files").Skip(1));
 
         Choose(window, "PageRow", 1);
         Click(Action(window, "Сделать метку"));
@@ -143,6 +147,22 @@ public class WindowTests
         Assert.Equal("Copy", Text(window, "ActionTitle").Text);
         Click(Named<ToggleButton>(window, "LangRu"));
         Assert.Equal("Копирование", Text(window, "ActionTitle").Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Typing_in_a_field_that_reshapes_the_page_keeps_its_focus_and_caret()
+    {
+        var window = await Opened();
+        var page = Named<Panel>(window, "PageHost");
+        var pattern = ById<TextBox>(page, "field_pattern");
+        pattern.Focus();
+        pattern.Text = "*.txt";
+        pattern.CaretIndex = 3;
+        // The lists depend on the pattern, so the page is built anew with new controls.
+        await Until(() => ById<TextBox>(page, "field_pattern") != pattern);
+        await Until(() => window.FocusManager!.GetFocusedElement() is TextBox { Text: "*.txt" } now && now != pattern);
+        Assert.Equal(3, ((TextBox)window.FocusManager!.GetFocusedElement()!).CaretIndex);
         window.Close();
     }
 }

@@ -122,7 +122,7 @@ public sealed partial class Form
         repaint();
     }
 
-    private static string Upper(string text) => text.ToUpper(CultureInfo.CurrentCulture);
+    internal static string Upper(string text) => text.ToUpper(CultureInfo.CurrentCulture);
 
     public bool InSight(Field field) =>
         !field.Hidden
