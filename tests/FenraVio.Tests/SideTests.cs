@@ -110,6 +110,14 @@ public class SideTests
         Named<Button>(window, "ClearLogButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.Empty(Logged(window));
 
+        // КОНФИГ opens the config folder in the file manager (the stand-in opener notes it).
+        var opened = Path.Combine(Paths.Root, "logs", "opened.txt");
+        File.Delete(opened);
+        Named<Button>(window, "ConfigButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var clock = Stopwatch.StartNew();
+        while (!(File.Exists(opened) && File.ReadAllText(opened).Contains(Paths.Config)) && clock.Elapsed < TimeSpan.FromSeconds(10)) Thread.Sleep(50);
+        Assert.Contains(Paths.Config, File.ReadAllText(opened));
+
         var wide = Named<Button>(window, "WideLogButton");
         wide.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         window.UpdateLayout();
