@@ -138,6 +138,9 @@ public partial class MainWindow
             Lang.Walk(host);
             Dispatcher.UIThread.Post(() =>
             {
+                // The page's controls reach the visual tree through the scroll viewer's template
+                // only in a layout pass; a control outside it takes no focus.
+                UpdateLayout();
                 if (offset is { } kept && host.Children.OfType<ScrollViewer>().FirstOrDefault() is { } scroll) scroll.Offset = kept;
                 if (id is { Length: > 0 } && host.GetLogicalDescendants().OfType<Control>().FirstOrDefault(control => AutomationProperties.GetAutomationId(control) == id) is { } again)
                 {

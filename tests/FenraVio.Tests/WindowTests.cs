@@ -156,7 +156,9 @@ public class WindowTests
         var window = await Opened();
         var page = Named<Panel>(window, "PageHost");
         var pattern = ById<TextBox>(page, "field_pattern");
-        pattern.Focus();
+        // A box takes the focus only once it is laid out, as it is before anyone can click it.
+        window.UpdateLayout();
+        Assert.True(pattern.Focus());
         pattern.Text = "*.txt";
         pattern.CaretIndex = 3;
         // The lists depend on the pattern, so the page is built anew with new controls.

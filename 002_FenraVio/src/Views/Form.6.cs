@@ -161,6 +161,9 @@ public sealed partial class Form
     /// user typed in are stored as a manual entry, and can be saved. The chosen record can be
     /// forgotten and all of them cleared; the list is read again after each.
     /// </summary>
+    /// <summary>Counts the asks for the SMB list, so only the latest one lands.</summary>
+    private int _smbAsked;
+
     private Control Smb(Node node, Field field)
     {
         const string kept = "smb";
@@ -237,6 +240,7 @@ public sealed partial class Form
         // The list is kept with the form's lists, so a rebuild shows it without asking again.
         async Task Ask(string verb, string value)
         {
+            var mine = ++_smbAsked;
             var trouble = "";
             if (verb != "list")
             {
@@ -244,8 +248,13 @@ public sealed partial class Form
             }
 
             var (got, error) = await Door.Smb("list");
+            // An earlier ask, of this control or of one built before it, that ends after a later one
+            // would bring back the list as it was.
+            if (mine != _smbAsked) return;
             _lists.Put(kept, got, trouble.Length > 0 ? trouble : error, 0);
-            Show(got, trouble.Length > 0 ? trouble : error);
+            // A page built anew meanwhile shows the kept list only when it is built again.
+            if (TopLevel.GetTopLevel(records) is null) _rebuild();
+            else Show(got, trouble.Length > 0 ? trouble : error);
         }
 
         // The boxes report their text after the fact, so what Paint put in them reads as
