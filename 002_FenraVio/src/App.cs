@@ -150,7 +150,9 @@ public class App : Application
             Of(x => x.Is<Button>().Class("burn").Descendant().OfType<Path>().Class("icon"), (Shape.StrokeProperty, "LogBad")),
             Of(x => x.OfType<Button>().Class("tone"), (Button.HorizontalContentAlignmentProperty, HorizontalAlignment.Center), (Button.VerticalContentAlignmentProperty, VerticalAlignment.Center)),
             Of(x => x.OfType<Button>().Class("dropdown"), (Button.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch), (Button.PaddingProperty, new Thickness(8, 3)), (Layoutable.MinHeightProperty, 26.0)),
-            Of(x => x.OfType<FlyoutPresenter>().Class("dropdown"), (FlyoutPresenter.BackgroundProperty, "PanelBg"), (FlyoutPresenter.BorderBrushProperty, "SepInk"), (Layoutable.MinWidthProperty, 380.0)),
+            Of(x => x.OfType<FlyoutPresenter>().Class("dropdown"), (FlyoutPresenter.BackgroundProperty, "PanelBg"), (FlyoutPresenter.BorderBrushProperty, "SepInk"), (Layoutable.MinWidthProperty, 380.0),
+                // A long row is cut with an ellipsis instead of pushing its buttons out of sight.
+                (ScrollViewer.HorizontalScrollBarVisibilityProperty, ScrollBarVisibility.Disabled)),
             Of(x => x.OfType<ToggleButton>().Class("switch"), (Button.PaddingProperty, new Thickness(10, 3)), (Layoutable.MinHeightProperty, 24.0), (Button.FontSizeProperty, 12.0), (Button.VerticalContentAlignmentProperty, VerticalAlignment.Center)),
             Of(x => x.OfType<ToggleButton>().Class("switch").Class(":checked").Template().OfType<ContentPresenter>(), (presenter, "Quasar"), (ContentPresenter.ForegroundProperty, "AppBg")),
             Of(x => x.OfType<ToggleButton>().Class("switch").Class(":checked").Descendant().OfType<Path>().Class("icon"), (Shape.StrokeProperty, "AppBg")),

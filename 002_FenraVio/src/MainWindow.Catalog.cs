@@ -250,11 +250,11 @@ public partial class MainWindow
         {
             Catalog = _described!,
             Folders = () => (Source, Target),
-            // A card button runs the operation that owns the list for its one option.
+            // A card button runs the operation that owns the list for its one option, into the Downloads folder as its tips say.
             CardPressed = async (field, option) =>
             {
                 if (page.Operations().FirstOrDefault(node => node.Fields.Any(each => each.Id == field)) is { } owner)
-                    await RunNode(owner, field, option.Key);
+                    await RunNode(owner, field, option.Key, Paths.SystemDownloads);
             },
             VersionPressed = async (_, action, option, field) => await Fetch(action, option, field),
         };

@@ -19,6 +19,8 @@ public partial class MainWindow
     DateTime? _stopAsked;
     bool _killed;
     DoorEvent? _finished;
+    /// <summary>The last operation run, whose name the status bar shows in the current language.</summary>
+    Node? _ran;
     readonly Stopwatch _clock = new();
     readonly DispatcherTimer _ticker = new() { Interval = TimeSpan.FromSeconds(1) };
 
@@ -136,7 +138,7 @@ public partial class MainWindow
         Find<Button>("StopButton").IsVisible = true;
         foreach (var name in new[] { "RunNameText", "ClockText", "OutcomeText" })
             Find<TextBlock>(name).Classes.Remove("idle");
-        Find<TextBlock>("RunNameText").Text = node.Name;
+        Find<TextBlock>("RunNameText").Text = (_ran = node).Name;
         outcome.Text = Lang.T("идёт");
         _clock.Restart();
         ShowClock();

@@ -8,6 +8,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using FenraVio.Core;
+using FenraVio.Views;
 
 namespace FenraVio;
 
@@ -48,8 +49,8 @@ public partial class MainWindow
         Find<TextBlock>("VersionText").Text = Paths.Version is { } version ? "v" + version : "";
 
         // ---- W12 language ----
-        Find<ToggleButton>("LangRu").Click += (_, _) => Language("ru");
-        Find<ToggleButton>("LangEn").Click += (_, _) => Language("en");
+        Find<ToggleButton>("LangRu").Click += async (_, _) => await Language("ru");
+        Find<ToggleButton>("LangEn").Click += async (_, _) => await Language("en");
 
         // ---- W13 themes ----
         // The theme button stays lit only while its menu is open.
@@ -76,7 +77,7 @@ public partial class MainWindow
         }, RoutingStrategies.Tunnel);
     }
 
-    void Language(string code)
+    async Task Language(string code)
     {
         Lang.Set(code);
         _settings.Language = Lang.Code;
@@ -84,7 +85,10 @@ public partial class MainWindow
         // A click toggles the button itself; both are set again so exactly one stays checked.
         Find<ToggleButton>("LangRu").IsChecked = Lang.Code == "ru";
         Find<ToggleButton>("LangEn").IsChecked = Lang.Code == "en";
+        if (_ran is not null) Find<TextBlock>("RunNameText").Text = _ran.Name;
         Redraw();
+        // The console program answers in the window's language, so the page state is asked again.
+        if (_page is not null) await ReadState(_page);
     }
 
     void Palette(string name)
@@ -159,6 +163,9 @@ public partial class MainWindow
                 text = text.Trim();
                 if (text.Length != 7 || !text.StartsWith('#') || !Color.TryParse(text, out var colour)) return;
                 App.Paint(theme, key, colour);
+                // The tones are mixed from the theme's colours, so the page takes them afresh.
+                Tones.Forget();
+                QueueRedraw();
                 if (!_settings.Colours.TryGetValue(theme, out var colours)) _settings.Colours[theme] = colours = [];
                 colours[key] = text.ToLowerInvariant();
             });

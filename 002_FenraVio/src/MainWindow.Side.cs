@@ -26,6 +26,9 @@ public partial class MainWindow
     /// <summary>Where Up/Down stands in the recall list; -1 is the box as typed.</summary>
     int _recallAt = -1;
 
+    /// <summary>The box as typed, kept while Up/Down walks the recall list.</summary>
+    string _draft = "";
+
     bool _wide;
 
     partial void WireSide()
@@ -81,8 +84,9 @@ public partial class MainWindow
             {
                 e.Handled = true;
                 var recall = _terminal.Recall();
+                if (_recallAt < 0) _draft = box.Text ?? "";
                 _recallAt = Math.Clamp(_recallAt + (e.Key == Key.Up ? 1 : -1), -1, recall.Count - 1);
-                box.Text = _recallAt >= 0 ? recall[_recallAt] : "";
+                box.Text = _recallAt >= 0 ? recall[_recallAt] : _draft;
                 box.CaretIndex = box.Text?.Length ?? 0;
             }
         }, RoutingStrategies.Tunnel);

@@ -11,6 +11,8 @@ internal static class Program
         Guard.Install();
         // A second start for the same installation only brings the open window forward.
         if (!OneWindow.Claim("FenraVio")) return;
+        // A window that was killed left its session folder behind.
+        Paths.DropDeadSessions();
         try { BuildAvaloniaApp().StartWithClassicDesktopLifetime(args); }
         catch (Exception error) { Guard.StartFailed(error); }
         finally

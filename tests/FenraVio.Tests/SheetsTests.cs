@@ -116,10 +116,18 @@ public class SheetsTests
             Assert.Equal(Color.Parse("#123456"), Colour(window.Background));
             Assert.Equal("#123456", Settings.Load().Colours["ThemeCode"]["AppBg"]);
             Assert.False(Settings.Load().Colours["ThemeCode"].ContainsKey("PanelBg"));
+
+            // The tones are mixed over the panel, so a panel colour reaches them at once too.
+            Assert.NotEqual(Color.Parse("#223344"), Colour(Tones.Of("plain").Wash));
+            Named<StackPanel>(window, "SheetBody").GetLogicalDescendants().OfType<TextBox>().Single(text => (string?)text.Tag == "PanelBg").Text = "#223344";
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(Color.Parse("#223344"), Colour(Tones.Of("plain").Wash));
         }
         finally
         {
             App.Paint("ThemeCode", "AppBg", Color.Parse("#1e1e1e"));
+            App.Paint("ThemeCode", "PanelBg", Color.Parse("#252526"));
+            Tones.Forget();
             window.Close();
         }
     });

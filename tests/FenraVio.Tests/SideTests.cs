@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Primitives;
@@ -8,6 +9,7 @@ using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using FenraVio.Core;
 using Xunit;
 
@@ -48,12 +50,12 @@ public class SideTests
     }
 
     [AvaloniaFact]
-    public void W8_a_folder_pinned_and_chosen_in_the_history_lands_in_the_box_and_stays_across_starts()
+    public void W8_a_long_folder_pinned_and_chosen_in_the_history_lands_in_the_box_and_stays_across_starts()
     {
         var kept = File.Exists(Settings.FilePath) ? File.ReadAllBytes(Settings.FilePath) : null;
         try
         {
-            var folder = Path.Combine(Path.GetTempPath(), "fenravio-side-" + Guid.NewGuid().ToString("N"));
+            var folder = Path.Combine(Path.GetTempPath(), string.Concat(Enumerable.Repeat("fenravio-side-", 12)) + Guid.NewGuid().ToString("N"));
             new Settings { SourceHistory = ["elsewhere", folder] }.Save();
             var window = new MainWindow();
             window.Show();
@@ -62,6 +64,10 @@ public class SideTests
             flyout.ShowAt(button);
             Grid Row() => ((StackPanel)((ScrollViewer)flyout.Content!).Content!).Children.OfType<Grid>()
                 .Single(row => ToolTip.GetTip(row.Children[0]) as string == folder);
+            // However long the folder, its row's buttons stay inside the list.
+            var list = ((Control)flyout.Content!).FindAncestorOfType<FlyoutPresenter>()!;
+            list.UpdateLayout();
+            Assert.True(Row().Children[2].TranslatePoint(new Point(Row().Children[2].Bounds.Width, 0), list)!.Value.X <= list.Bounds.Width);
             Row().Children[1].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Row().Children[0].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
@@ -79,7 +85,7 @@ public class SideTests
     }
 
     [AvaloniaFact]
-    public void W9_a_command_run_with_enter_prints_into_the_log_and_up_recalls_it()
+    public void W9_a_command_run_with_enter_prints_into_the_log_and_up_recalls_it_and_down_gives_the_draft_back()
     {
         var window = new MainWindow();
         window.Show();
@@ -88,8 +94,11 @@ public class SideTests
         Assert.Contains("> echo hi", Logged(window));
         Assert.Contains("hi", Logged(window));
         Assert.Equal("echo hi", TerminalMemory.Load().History[0]);
+        Named<TextBox>(window, "CommandBox").Text = "echo draft";
         window.KeyPress(Key.Up, RawInputModifiers.None, PhysicalKey.ArrowUp, null);
         Assert.Equal("echo hi", Named<TextBox>(window, "CommandBox").Text);
+        window.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null);
+        Assert.Equal("echo draft", Named<TextBox>(window, "CommandBox").Text);
         window.Close();
     }
 

@@ -17,6 +17,19 @@ public class StartTests
     }
 
     [Fact]
+    public void The_folder_of_a_window_that_is_gone_is_dropped_and_this_windows_stays()
+    {
+        using var gone = System.Diagnostics.Process.Start("true");
+        gone.WaitForExit();
+        var dead = Path.Combine(Core.Paths.Runtime, "window-" + gone.Id);
+        Directory.CreateDirectory(dead);
+        var own = Core.Paths.Session;
+        Core.Paths.DropDeadSessions();
+        Assert.False(Directory.Exists(dead));
+        Assert.True(Directory.Exists(own));
+    }
+
+    [Fact]
     public void A_second_claim_for_the_same_installation_is_refused()
     {
         Assert.True(Core.OneWindow.Claim("FenraVio.Tests"));

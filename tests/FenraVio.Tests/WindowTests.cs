@@ -92,6 +92,25 @@ public class WindowTests
     }
 
     [AvaloniaFact]
+    public async Task W5_a_tool_card_button_writes_its_one_tool_into_the_downloads_folder()
+    {
+        var home = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory().FullName);
+        try
+        {
+            var window = await Opened();
+            Choose(window, "SectionRow", 1);
+            Choose(window, "PageRow", 1);
+            await Until(() => Named<Panel>(window, "PageHost").GetLogicalDescendants().OfType<Button>().Any(button => AutomationProperties.GetAutomationId(button) == "installer_zip"));
+            Click(ById<Button>(Named<Panel>(window, "PageHost"), "installer_zip"));
+            await Until(() => Text(window, "OutcomeText").Text == "готово");
+            Assert.True(File.Exists(Path.Combine(Paths.SystemDownloads, "zip-setup.txt")));
+            window.Close();
+        }
+        finally { Environment.SetEnvironmentVariable("HOME", home); }
+    }
+
+    [AvaloniaFact]
     public async Task W6_stop_ends_the_run_as_stopped()
     {
         var window = await Opened();
@@ -105,7 +124,7 @@ public class WindowTests
     }
 
     [AvaloniaFact]
-    public async Task W7_the_state_page_shows_the_switch_standing_and_reads_it_again_after_a_run()
+    public async Task W7_the_state_page_shows_the_switch_standing_and_reads_it_again_after_a_run_and_a_language_switch()
     {
         var window = await Opened();
         Choose(window, "SectionRow", 1);
@@ -115,6 +134,16 @@ public class WindowTests
         var before = Standing();
         Click(Action(window, before == "ON" ? "Выключить" : "Включить"));
         await Until(() => Standing() is { Length: > 0 } now && now != before);
+
+        // The console program answers in the window's language, and so does the last run's name.
+        await Until(() => Text(window, "OutcomeText").Text == "готово");
+        Click(Named<ToggleButton>(window, "LangEn"));
+        try
+        {
+            await Until(() => page.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text?.StartsWith("since ") == true));
+            Assert.Equal(before == "ON" ? "Switch off" : "Switch on", Text(window, "RunNameText").Text);
+        }
+        finally { Click(Named<ToggleButton>(window, "LangRu")); }
         window.Close();
     }
 

@@ -77,6 +77,9 @@ public static class Tones
     // the theme, so switching between dark and light builds them fresh once.
     static ThemeVariant _madeFor;
 
+    /// <summary>Drops the tones built so far, so a theme colour changed in place reaches them.</summary>
+    public static void Forget() => Made.Clear();
+
     public static Tones.Look Of(string tone)
     {
         var theme = Application.Current?.ActualThemeVariant;

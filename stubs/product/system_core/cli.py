@@ -2,7 +2,7 @@
 # commands a Windows machine; this one was written from the window's Door.cs, Models.cs, Catalog.cs and
 # Checker.cs alone. It does small real work on the folders and files it is given, so every answer comes
 # from the input. Python 3, standard library only.
-import argparse, base64, datetime, fnmatch, hashlib, hmac, json, os, shutil, sys, time
+import argparse, atexit, base64, datetime, fnmatch, hashlib, hmac, json, os, shutil, sys, time
 from pathlib import Path
 
 ROOT = Path(__file__).resolve().parent.parent
@@ -547,6 +547,8 @@ WORK.update(demo_switch=lambda src, tgt, p, u: set_switch(bool(p.get("demo_switc
 # ---- the verbs ----------------------------------------------------------------------------------
 
 def do_run(a, node):
+    # A run may change what the lists show, so their kept answers go when it ends, however it ends.
+    atexit.register(shutil.rmtree, DIRS["workspace"] / "cache", ignore_errors=True)
     updates = {}
     src, tgt = folders(a)
     title = name(node)
