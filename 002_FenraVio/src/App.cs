@@ -45,8 +45,12 @@ public class App : Application
     public static ThemeVariant Variant(string theme) => Variants.GetValueOrDefault(theme) ?? Variants["ThemeCode"];
 
     /// <summary>Sets one colour of a theme: whatever is bound to the key turns at once.</summary>
-    public static void Paint(string theme, string key, Color colour) =>
+    public static void Paint(string theme, string key, Color colour)
+    {
         ((IResourceDictionary)Current!.Resources.ThemeDictionaries[Variant(theme)])[key] = new SolidColorBrush(colour);
+        // The tones are mixed from the theme's colours, so they are built afresh.
+        Tones.Forget();
+    }
 
     /// <summary>A size resource (FontBase, FontLog, FontCard), or the fallback without one.</summary>
     public static double SizeOf(string key, double fallback) =>

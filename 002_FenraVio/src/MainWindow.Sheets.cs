@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using FenraVio.Core;
-using FenraVio.Views;
 
 namespace FenraVio;
 
@@ -163,8 +162,7 @@ public partial class MainWindow
                 text = text.Trim();
                 if (text.Length != 7 || !text.StartsWith('#') || !Color.TryParse(text, out var colour)) return;
                 App.Paint(theme, key, colour);
-                // The tones are mixed from the theme's colours, so the page takes them afresh.
-                Tones.Forget();
+                // The page's tones are mixed from the theme's colours, so it is drawn again in the new ones.
                 QueueRedraw();
                 if (!_settings.Colours.TryGetValue(theme, out var colours)) _settings.Colours[theme] = colours = [];
                 colours[key] = text.ToLowerInvariant();

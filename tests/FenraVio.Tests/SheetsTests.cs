@@ -127,7 +127,6 @@ public class SheetsTests
         {
             App.Paint("ThemeCode", "AppBg", Color.Parse("#1e1e1e"));
             App.Paint("ThemeCode", "PanelBg", Color.Parse("#252526"));
-            Tones.Forget();
             window.Close();
         }
     });
