@@ -74,12 +74,12 @@ public partial class MainWindow
             Note(trouble);
             return;
         }
-        Say(Lang.T("Читаю каталог…"));
+        Say("Читаю каталог…");
         var (described, error) = await Door.Describe();
         if (described is null)
         {
             Note(Lang.F("Каталог не получен: {0}", error));
-            Say(Lang.T("Каталог не получен."));
+            Say("Каталог не получен.");
             return;
         }
         _described = described;
@@ -91,7 +91,7 @@ public partial class MainWindow
         _section = described.Layout.Sections.FirstOrDefault();
         _page = _section?.Pages.FirstOrDefault();
         Redraw();
-        Say(Lang.T("Готово."));
+        Say("Готово.");
         if (_page is not null) await ReadState(_page);
     }
 

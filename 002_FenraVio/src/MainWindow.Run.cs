@@ -48,7 +48,7 @@ public partial class MainWindow
         }
         _stopAsked ??= DateTime.Now;
         var trouble = Door.AskToStop();
-        Say(trouble.Length > 0 ? Lang.F("Остановить не удалось: {0}", trouble) : Lang.T("Операция остановится в ближайшей безопасной точке."));
+        Say(trouble.Length > 0 ? string.Format("Остановить не удалось: {0}", trouble) : "Операция остановится в ближайшей безопасной точке.");
     }
 
     /// <summary>A version card's button: a download of that one file into the Downloads folder,
@@ -60,7 +60,7 @@ public partial class MainWindow
         var id = action == "link" ? VersionCard.Link : VersionCard.Download;
         if (file.Length == 0 || _described?.CardOperations.FirstOrDefault(node => node.Id == id) is not { } node)
         {
-            Say(Lang.T("У этой версии нет такого файла."));
+            Say("У этой версии нет такого файла.");
             return;
         }
         await RunNode(node, node.Fields.FirstOrDefault(Values.IsList)?.Id ?? "", file, action == "link" ? null : Paths.SystemDownloads);
@@ -72,7 +72,7 @@ public partial class MainWindow
     {
         if (_busy)
         {
-            Say(Lang.T("Операция уже идёт: дождитесь её конца или остановите."));
+            Say("Операция уже идёт: дождитесь её конца или остановите.");
             return;
         }
         // Busy from the first click, so a second click during the check does not start it twice.
@@ -86,7 +86,7 @@ public partial class MainWindow
             // Only the list a card button runs for carries its one option, so the minimum is not asked there.
             if (list.Length == 0 && values.TooFew(node, field => form?.InSight(field) ?? true) is { } few)
             {
-                var why = Lang.F("Отметьте хотя бы {0}: {1}", few.MinSelected, Form.NameOf(few));
+                var why = string.Format("Отметьте хотя бы {0}: {1}", few.MinSelected, Form.NameOf(few));
                 Say(why);
                 Toast.Show(this, why);
                 return;
@@ -94,26 +94,26 @@ public partial class MainWindow
             var json = values.ForDoor(node, list, only);
             var source = Source;
             target ??= Target;
-            Say(Lang.F("Проверяю: {0}", node.Name));
+            Say(string.Format("Проверяю: {0}", node.Name));
             var check = await Door.Check(node.Id, json, source, target);
             if (!check.Ok)
             {
-                var error = check.Error.Length > 0 ? check.Error : Lang.T("проверка не пропустила операцию");
-                Say(Lang.F("Не запущено: {0}", error));
-                Log("[ERROR] " + error);
+                var error = check.Error.Length > 0 ? check.Error : "проверка не пропустила операцию";
+                Say(string.Format("Не запущено: {0}", error));
+                Log("[ERROR] " + Lang.T(error));
                 return;
             }
             var secrets = node.Fields.Where(field => field.Password).Select(field => field.Id).ToHashSet();
             var line = Door.RunLine(node.Id, source, target, values.ChangedOf(node, list, only), secrets);
             if (check.Ask && !await Confirm(check, line))
             {
-                Say(Lang.T("Отменено."));
+                Say("Отменено.");
                 return;
             }
             Remember();
             if (Door.Prepare(json) is { Length: > 0 } trouble)
             {
-                Say(Lang.F("Не запущено: {0}", trouble));
+                Say(string.Format("Не запущено: {0}", trouble));
                 return;
             }
             started = true;
@@ -139,11 +139,11 @@ public partial class MainWindow
         foreach (var name in new[] { "RunNameText", "ClockText", "OutcomeText" })
             Find<TextBlock>(name).Classes.Remove("idle");
         Find<TextBlock>("RunNameText").Text = (_ran = node).Name;
-        outcome.Text = Lang.T("идёт");
+        outcome.Text = "идёт";
         _clock.Restart();
         ShowClock();
         _ticker.Start();
-        Say(Lang.F("Идёт: {0}", node.Name));
+        Say(string.Format("Идёт: {0}", node.Name));
         Log(Lang.T("[окно]") + " " + line);
 
         var info = new ProcessStartInfo(launch.Exe) { WorkingDirectory = Paths.Root };
@@ -157,15 +157,16 @@ public partial class MainWindow
         Find<Button>("StopButton").IsVisible = false;
         Find<Grid>("ActivityRow").IsVisible = false;
         if (_killed) code = Door.ExitStopped;
-        outcome.Text = code switch
+        // Russian originals: the followed block translates them, and again at a language switch.
+        var ended = outcome.Text = code switch
         {
-            Door.ExitDone => Lang.T("готово"),
-            Door.ExitFailed => Lang.T("ошибка"),
-            Door.ExitUsage => Lang.T("неверный вызов"),
-            Door.ExitStopped => Lang.T("остановлено"),
-            _ => Lang.F("код {0}", code),
+            Door.ExitDone => "готово",
+            Door.ExitFailed => "ошибка",
+            Door.ExitUsage => "неверный вызов",
+            Door.ExitStopped => "остановлено",
+            _ => string.Format("код {0}", code),
         };
-        Say(_finished is { Message.Length: > 0 } said ? said.Message : Lang.F("{0}: {1}", node.Name, outcome.Text));
+        Say(_finished is { Message.Length: > 0 } said ? said.Message : string.Format("{0}: {1}", node.Name, ended));
         foreach (var (id, value) in Door.FieldUpdates())
             values.Fix(id, Values.TextOf(value));
         Door.ForgetParams();

@@ -137,7 +137,7 @@ public partial class MainWindow
         {
             if (TopLevel.GetTopLevel(this)?.Clipboard is not { } clipboard) return;
             await clipboard.SetTextAsync(LogText);
-            Say(Lang.T("Текст терминала - в буфере обмена."));
+            Say("Текст терминала - в буфере обмена.");
         };
         Find<Button>("ClearLogButton").Click += (_, _) => ClearLog();
         Find<Button>("WideLogButton").Click += (_, _) => WideLog();
@@ -233,7 +233,7 @@ public partial class MainWindow
     {
         if (folder.Length == 0)
         {
-            Say(Lang.T("Папка не выбрана."));
+            Say("Папка не выбрана.");
             return;
         }
         try
@@ -242,7 +242,7 @@ public partial class MainWindow
             Directory.CreateDirectory(full);
             // With shell execute a folder opens in Explorer on Windows and through xdg-open elsewhere.
             Process.Start(new ProcessStartInfo(full) { UseShellExecute = true })?.Dispose();
-            Say(Lang.F("Открыта папка: {0}", full));
+            Say(string.Format("Открыта папка: {0}", full));
         }
         catch (Exception error)
         {
@@ -416,7 +416,7 @@ public partial class MainWindow
         {
             _afterRun.Add(() => Command(command));
             Log(Lang.F("[окно] команда ждёт конца операции: {0}", command));
-            Say(Lang.T("Команда встала в очередь и пойдёт после операции."));
+            Say("Команда встала в очередь и пойдёт после операции.");
             return;
         }
         await Command(command);
@@ -438,10 +438,10 @@ public partial class MainWindow
         }
         info.WorkingDirectory = CommandFolder;
         Log("> " + command);
-        Say(Lang.F("Идёт команда: {0}", command));
+        Say(string.Format("Идёт команда: {0}", command));
         var code = await Stream(info, Log);
         if (code != 0) Log(Lang.F("[WARN] код выхода: {0}", code));
-        Say(Lang.T("Готово."));
+        Say("Готово.");
     }
 
     // ---- the terminal's width ------------------------------------------------

@@ -132,18 +132,19 @@ public class WindowTests
         string Standing() => page.GetLogicalDescendants().OfType<TextBlock>().FirstOrDefault(text => text.Classes.Contains("badge"))?.Text ?? "";
         await Until(() => Standing().Length > 0);
         var before = Standing();
-        Click(Action(window, before == "ON" ? "Выключить" : "Включить"));
-        await Until(() => Standing() is { Length: > 0 } now && now != before);
-
-        // The console program answers in the window's language, and so does the last run's name.
-        await Until(() => Text(window, "OutcomeText").Text == "готово");
         Click(Named<ToggleButton>(window, "LangEn"));
         try
         {
-            await Until(() => page.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text?.StartsWith("since ") == true));
-            Assert.Equal(before == "ON" ? "Switch off" : "Switch on", Text(window, "RunNameText").Text);
+            Click(Action(window, before == "ON" ? "Switch off" : "Switch on"));
+            await Until(() => Standing() is { Length: > 0 } now && now != before);
+            await Until(() => Text(window, "OutcomeText").Text == "done");
         }
         finally { Click(Named<ToggleButton>(window, "LangRu")); }
+
+        // The console program answers in the window's language, and so do the last run's name and outcome.
+        await Until(() => page.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text?.StartsWith("с ") == true));
+        Assert.Equal(before == "ON" ? "Выключить" : "Включить", Text(window, "RunNameText").Text);
+        Assert.Equal("готово", Text(window, "OutcomeText").Text);
         window.Close();
     }
 
