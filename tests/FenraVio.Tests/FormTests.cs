@@ -80,6 +80,9 @@ public class FormTests
         var (form, values, build, _) = Drawn(node);
         var root = build();
         Assert.Empty(form.Unknown);
+        // The screen keeps the fields' order: the radio that follows the lists is drawn below them.
+        var order = root.GetLogicalDescendants().OfType<Control>().Select(AutomationProperties.GetAutomationId).ToList();
+        Assert.True(order.IndexOf("field_many_y") < order.IndexOf("field_mode_one"));
 
         Press(Find<Control>(root, "field_flag"));
         Press(Find<Control>(root, "field_apps_c"));

@@ -286,12 +286,12 @@ public sealed partial class Form
                 }
 
                 rows = null;
+                Flush();
                 if (field.FullWidth
                     || field.Kind is "textarea" or "markdown_editor"
                         or "smb_login_cache" or "file" or "folder" or "path"
                     || field.Badges)
                 {
-                    Flush();
                     stack.Children.Add(Cell(node, field));
                     continue;
                 }

@@ -131,10 +131,9 @@ public static class Tones
         // The hover wash is a touch stronger than the idle ground so the
         // cursor's presence lands; the held wash is stronger still.
         brushes["ToneWash"] = new SolidColorBrush(plain ? gap : Mix(accent, tone == "gold" ? 0.22 : tone == "latest" ? 0.14 : 0.07, gap));
-        // For "latest" the hover wash (0.1) is weaker than its idle wash (0.14). Only "gold" keeps
-        // its own stronger hover.
-        brushes["ToneWashOver"] = new SolidColorBrush(plain ? gap : Mix(accent, tone == "gold" ? 0.26 : 0.1, gap));
-        brushes["ToneWashOn"] = new SolidColorBrush(plain ? rimOn : Mix(accent, tone == "gold" ? 0.30 : 0.13, gap));
+        // "Latest" idles stronger than the rest (0.14), so its hover and held washes rise from there.
+        brushes["ToneWashOver"] = new SolidColorBrush(plain ? gap : Mix(accent, tone == "gold" ? 0.26 : tone == "latest" ? 0.18 : 0.1, gap));
+        brushes["ToneWashOn"] = new SolidColorBrush(plain ? rimOn : Mix(accent, tone == "gold" ? 0.30 : tone == "latest" ? 0.22 : 0.13, gap));
 
         // The small box and the lit fill: "plain" takes the theme accent.
         var stand = plain ? pond : accent;
