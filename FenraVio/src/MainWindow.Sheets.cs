@@ -47,11 +47,11 @@ public partial class MainWindow
         Find<ToggleButton>("LangEn").IsChecked = Lang.Code == "en";
         Find<TextBlock>("VersionText").Text = Paths.Version is { } version ? "v" + version : "";
 
-        // ---- W12 language ----
+        // ---- language ----
         Find<ToggleButton>("LangRu").Click += async (_, _) => await Language("ru");
         Find<ToggleButton>("LangEn").Click += async (_, _) => await Language("en");
 
-        // ---- W13 themes ----
+        // ---- themes ----
         // The theme button stays lit only while its menu is open.
         var themeButton = Find<ToggleButton>("ThemeButton");
         themeButton.Flyout!.Closed += (_, _) => themeButton.IsChecked = false;
@@ -63,7 +63,7 @@ public partial class MainWindow
                 Redraw();
             };
 
-        // ---- W14, W15 the sheets ----
+        // ---- the sheets ----
         Find<ToggleButton>("SheetSettings").Click += (_, _) => Sheet("SheetSettings");
         Find<ToggleButton>("SheetAbout").Click += (_, _) => Sheet("SheetAbout");
         Find<Button>("SheetClose").Click += (_, _) => CloseSheet();

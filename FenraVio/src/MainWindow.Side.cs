@@ -33,7 +33,7 @@ public partial class MainWindow
 
     partial void WireSide()
     {
-        // ---- W8 the folders card ----
+        // ---- the folders card ----
         Find<TextBox>("SourceBox").Text = _settings.Source;
         Find<TextBox>("TargetBox").Text = _settings.Target;
         Find<Button>("PickSourceButton").Click += async (_, _) => await PickFolder(true);
@@ -45,7 +45,7 @@ public partial class MainWindow
         Find<Button>("AddFileButton").Click += async (_, _) => await AddFiles();
         Find<Button>("AddFolderButton").Click += async (_, _) => await AddFolder();
 
-        // ---- W9 the command line ----
+        // ---- the command line ----
         var pwsh = Find<ToggleButton>("ShellPwsh");
         var cmd = Find<ToggleButton>("ShellCmd");
         void Shell(string shell)
@@ -106,7 +106,7 @@ public partial class MainWindow
         // The command line is at the window's foot, so its list opens upwards.
         ((Flyout)Find<Button>("CommandHistoryButton").Flyout!).Placement = PlacementMode.TopEdgeAlignedRight;
 
-        // ---- W10 the terminal's tools ----
+        // ---- the terminal's tools ----
         Find<Button>("LogsButton").Click += (_, _) => Open(Place(_described?.Paths.Logs, "logs"));
         Find<Button>("ReportsButton").Click += (_, _) => Open(Place(_described?.Paths.Report, "report"));
         Find<Button>("ConfigButton").Click += (_, _) => Open(Paths.Config);

@@ -5,7 +5,7 @@ namespace FenraVio.Tests;
 
 public class DescribeTests
 {
-    // W1 through the stand-in: the test runs from stubs/product/.tests, so Paths finds stubs/product as the root.
+    // Describe through the stand-in: the test runs from stubs/product/.tests, so Paths finds stubs/product as the root.
     [Fact]
     public async Task Describe_loads_the_catalogue_with_every_known_field_kind()
     {

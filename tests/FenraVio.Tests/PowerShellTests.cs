@@ -6,7 +6,7 @@ namespace FenraVio.Tests;
 
 public class PowerShellTests
 {
-    /// <summary>P1: the built host prints what -Command gives and passes its exit code on.</summary>
+    /// <summary>The built host prints what -Command gives and passes its exit code on.</summary>
     [Fact]
     public void A_command_prints_its_result_and_its_exit_code_passes_through()
     {

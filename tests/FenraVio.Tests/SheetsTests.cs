@@ -13,8 +13,8 @@ using Xunit;
 
 namespace FenraVio.Tests;
 
-/// <summary>The headband's jobs: language (W12), themes (W13), the settings and about sheets
-/// (W14, W15) and errors shown (W16). Each test puts window.json back as it found it.</summary>
+/// <summary>The headband's jobs: language, themes, the settings and about sheets
+/// and errors shown. Each test puts window.json back as it found it.</summary>
 public class SheetsTests
 {
     static T Named<T>(MainWindow window, string name) where T : class => window.FindNameScope()!.Find<T>(name)!;
@@ -46,7 +46,7 @@ public class SheetsTests
     }
 
     [AvaloniaFact]
-    public void W12_english_translates_the_headband_and_russian_brings_the_originals_back() => Kept(() =>
+    public void English_translates_the_headband_and_russian_brings_the_originals_back() => Kept(() =>
     {
         var window = new MainWindow();
         var en = Named<ToggleButton>(window, "LangEn");
@@ -63,7 +63,7 @@ public class SheetsTests
     });
 
     [AvaloniaFact]
-    public void W13_a_theme_switch_recolours_the_window_and_the_tones_at_once() => Kept(() =>
+    public void A_theme_switch_recolours_the_window_and_the_tones_at_once() => Kept(() =>
     {
         var window = new MainWindow();
         window.Show();
@@ -80,7 +80,7 @@ public class SheetsTests
     });
 
     [AvaloniaFact]
-    public void W14_a_size_set_in_the_sheet_shows_at_once_and_comes_back_at_the_next_start() => Kept(() =>
+    public void A_size_set_in_the_sheet_shows_at_once_and_comes_back_at_the_next_start() => Kept(() =>
     {
         var window = new MainWindow();
         window.Show();
@@ -99,7 +99,7 @@ public class SheetsTests
     });
 
     [AvaloniaFact]
-    public void W14_a_colour_lands_only_when_whole_and_is_kept_for_its_theme() => Kept(() =>
+    public void A_colour_lands_only_when_whole_and_is_kept_for_its_theme() => Kept(() =>
     {
         var window = new MainWindow();
         window.Show();
@@ -132,7 +132,7 @@ public class SheetsTests
     });
 
     [AvaloniaFact]
-    public void W15_the_about_sheet_shows_the_version() => Kept(() =>
+    public void The_about_sheet_shows_the_version() => Kept(() =>
     {
         var window = new MainWindow();
         Assert.Equal("v" + Paths.Version, Named<TextBlock>(window, "VersionText").Text);
@@ -153,7 +153,7 @@ public class SheetsTests
     });
 
     [AvaloniaFact]
-    public void W16_an_error_on_the_ui_thread_is_told_and_logged_and_the_window_stays() => Kept(() =>
+    public void An_error_on_the_ui_thread_is_told_and_logged_and_the_window_stays() => Kept(() =>
     {
         _ = Installed.Value;
         var window = new MainWindow();

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace FenraVio.Tests;
 
-/// <summary>The folders card and the terminal (W8, W9, W10). The terminal's memory file is
+/// <summary>The folders card and the terminal. The terminal's memory file is
 /// shared with <see cref="TerminalMemoryTests"/>, so the two do not run at once.</summary>
 [Collection("terminal_commands.json")]
 public class SideTests
@@ -50,7 +50,7 @@ public class SideTests
     }
 
     [AvaloniaFact]
-    public void W8_a_long_folder_pinned_and_chosen_in_the_history_lands_in_the_box_and_stays_across_starts()
+    public void A_long_folder_pinned_and_chosen_in_the_history_lands_in_the_box_and_stays_across_starts()
     {
         var kept = File.Exists(Settings.FilePath) ? File.ReadAllBytes(Settings.FilePath) : null;
         try
@@ -85,7 +85,7 @@ public class SideTests
     }
 
     [AvaloniaFact]
-    public void W9_a_command_run_with_enter_prints_into_the_log_and_up_recalls_it_and_down_gives_the_draft_back()
+    public void A_command_run_with_enter_prints_into_the_log_and_up_recalls_it_and_down_gives_the_draft_back()
     {
         var window = new MainWindow();
         window.Show();
@@ -103,7 +103,7 @@ public class SideTests
     }
 
     [AvaloniaFact]
-    public async Task W10_the_log_is_copied_cleared_and_widened_over_the_window_and_back()
+    public async Task The_log_is_copied_cleared_and_widened_over_the_window_and_back()
     {
         var window = new MainWindow();
         window.Show();

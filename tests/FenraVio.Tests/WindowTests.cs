@@ -50,7 +50,7 @@ public class WindowTests
     static void Choose(MainWindow window, string row, int index) => Click(Named<Panel>(window, row).GetLogicalDescendants().OfType<ToggleButton>().ElementAt(index));
 
     [AvaloniaFact]
-    public async Task W2_sections_and_pages_show_their_cards_and_operations()
+    public async Task Sections_and_pages_show_their_cards_and_operations()
     {
         var window = await Opened();
         Choose(window, "SectionRow", 1);
@@ -68,7 +68,7 @@ public class WindowTests
     }
 
     [AvaloniaFact]
-    public async Task W5_a_run_copies_logs_its_lines_and_its_outcome_and_applies_field_updates()
+    public async Task A_run_copies_logs_its_lines_and_its_outcome_and_applies_field_updates()
     {
         var source = Directory.CreateTempSubdirectory().FullName;
         var target = Directory.CreateTempSubdirectory().FullName;
@@ -92,7 +92,7 @@ public class WindowTests
     }
 
     [AvaloniaFact]
-    public async Task W5_a_tool_card_button_writes_its_one_tool_into_the_downloads_folder()
+    public async Task A_tool_card_button_writes_its_one_tool_into_the_downloads_folder()
     {
         var home = Environment.GetEnvironmentVariable("HOME");
         Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory().FullName);
@@ -111,7 +111,7 @@ public class WindowTests
     }
 
     [AvaloniaFact]
-    public async Task W6_stop_ends_the_run_as_stopped()
+    public async Task Stop_ends_the_run_as_stopped()
     {
         var window = await Opened();
         Choose(window, "PageRow", 2);
@@ -124,7 +124,7 @@ public class WindowTests
     }
 
     [AvaloniaFact]
-    public async Task W7_the_state_page_shows_the_switch_standing_and_reads_it_again_after_a_run_and_a_language_switch()
+    public async Task The_state_page_shows_the_switch_standing_and_reads_it_again_after_a_run_and_a_language_switch()
     {
         var window = await Opened();
         Choose(window, "SectionRow", 1);
@@ -149,7 +149,7 @@ public class WindowTests
     }
 
     [AvaloniaFact]
-    public async Task W11_an_smb_login_is_saved_listed_and_forgotten()
+    public async Task An_smb_login_is_saved_listed_and_forgotten()
     {
         var window = await Opened();
         Choose(window, "SectionRow", 1);
@@ -170,7 +170,7 @@ public class WindowTests
     }
 
     [AvaloniaFact]
-    public async Task W12_english_names_the_catalogue_from_its_own_english_texts()
+    public async Task English_names_the_catalogue_from_its_own_english_texts()
     {
         var window = await Opened();
         Click(Named<ToggleButton>(window, "LangEn"));
