@@ -55,7 +55,7 @@ public sealed partial class Form
         var content = field.Kind switch
         {
             "radio" or "tabs" or "select" => Many(node, field) ? Dropdown(node, field) : Choice(node, field),
-            "checkboxes" or "multiselect" when OptionsOf(node, field) is var (rows, how) => Ticks(node, field, rows, how, 3),
+            "checkboxes" or "multiselect" when OptionsOf(node, field) is var (rows, note) => Ticks(node, field, rows, note, 3),
             "number" => NumberBox(field),
             "textarea" or "markdown_editor" => TextBox(field, field.Rows > 0 ? field.Rows : 5),
             "profile_buttons" => Sets(node, field),
@@ -147,10 +147,10 @@ public sealed partial class Form
     private Control Choice(Node node, Field field)
     {
         var row = new WrapPanel { Orientation = Orientation.Horizontal };
-        var (options, single) = OptionsOf(node, field);
-        if (single != null)
+        var (options, note) = OptionsOf(node, field);
+        if (note != null)
         {
-            row.Children.Add(single);
+            row.Children.Add(note);
             return row;
         }
         var shown = options.Where(option => !option.Header).ToList();

@@ -28,13 +28,13 @@ public sealed partial class Form
     /// <returns>Кнопка выбора или единственный элемент.</returns>
     private Control Dropdown(Node node, Field field)
     {
-        (List<Option> options, Control alone) = OptionsOf(node, field);
-        // A single ready-made control needs no flyout; it is returned in a horizontal panel
+        (List<Option> options, Control note) = OptionsOf(node, field);
+        // A note in place of the rows needs no flyout; it is returned in a horizontal panel
         // instead of a button.
-        if (alone is not null)
+        if (note is not null)
         {
             WrapPanel single = new() { Orientation = Orientation.Horizontal };
-            single.Children.Add(alone);
+            single.Children.Add(note);
             return single;
         }
         TextBlock face = new() { TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
@@ -151,7 +151,6 @@ public sealed partial class Form
         };
         // Opening runs before the popup is shown, so focus is set again once it is open.
         flyout.Opened += (_, _) => search.Focus();
-        bool? muted = null;
         Watch(field, () => Estimation.Choice(field, _values.Get(field), options, face, said, trouble));
         return button;
     }
@@ -164,7 +163,7 @@ public sealed partial class Form
     {
         StackPanel host = new();
         // Названия делятся пополам, чтобы на строку влезли два столбца.
-        List<(Field field, (List<Option> options, Control alone) parts)> known = fields.Select(field => (field, parts: OptionsOf(node, field))).ToList();
+        List<(Field field, (List<Option> options, Control note) parts)> known = fields.Select(field => (field, parts: OptionsOf(node, field))).ToList();
         List<(int start, int columns)> rows = [];
         // at advances by the width of the row just added. Five plain fields give rows (0,2),
         // (2,2), (4,1).

@@ -313,10 +313,10 @@ public sealed partial class Form
     private Control BadgeRow(Node node, Field field)
     {
         var row = new WrapPanel { Orientation = Orientation.Horizontal };
-        var (options, how) = OptionsOf(node, field);
-        if (how is not null)
+        var (options, note) = OptionsOf(node, field);
+        if (note is not null)
         {
-            row.Children.Add(how);
+            row.Children.Add(note);
             return row;
         }
 

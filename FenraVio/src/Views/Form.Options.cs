@@ -16,8 +16,8 @@ namespace FenraVio.Views;
 
 public sealed partial class Form
 {
-    // Строки поля и то, чем их выбирают.
-    (List<Option> Rows, Control How) OptionsOf(Node node, Field field)
+    // Строки поля и заметка, что стоит вместо них: «читаю список…» или ошибка.
+    (List<Option> Rows, Control Note) OptionsOf(Node node, Field field)
     {
         if (!field.Dynamic) return (field.GroupBlocks ? Headed(field.Options) : field.Options, null);
 
@@ -49,10 +49,9 @@ public sealed partial class Form
             var ask = new Button { Classes = { "small" }, Content = Upper(Lang.T("Спросить ещё раз")), Margin = new Thickness(8, 0, 0, 0) };
             // Dropping the cached error lets the rebuild start a new fetch.
             ask.Click += (_, _) => { _lists.Remove(key); _rebuild(); };
-            var was = got.Message; var rows = got.Rows;
-            return (rows, new StackPanel { Orientation = Orientation.Horizontal, Children =
+            return (got.Rows, new StackPanel { Orientation = Orientation.Horizontal, Children =
             {
-                new TextBlock { Classes = { "note", "warn" }, Text = Lang.F("список не получен: {0}", was), TextWrapping = TextWrapping.Wrap, MaxWidth = 620, VerticalAlignment = VerticalAlignment.Center },
+                new TextBlock { Classes = { "note", "warn" }, Text = Lang.F("список не получен: {0}", got.Message), TextWrapping = TextWrapping.Wrap, MaxWidth = 620, VerticalAlignment = VerticalAlignment.Center },
                 ask,
             } });
         }
@@ -91,7 +90,7 @@ public sealed partial class Form
         var values = _values.ForDoor(node);
         var (source, target) = Folders?.Invoke() ?? ("", "");
         Asked++;
-        // Fetches go through one lane, so lists arrive one at a time rather than all at once.
+        // Fetches go through a lane of two, so lists arrive a couple at a time rather than all at once.
         await _lane.WaitAsync();
         (List<Option> Rows, string Message) answer;
         // A key marked fresh is consumed by this request, so only one fetch bypasses the backend
@@ -116,6 +115,6 @@ public sealed partial class Form
 
     // Порядок блока поля: кнопки профиля и значки — первыми,
     // расширенные настройки — последними, прочее — между ними.
-    internal static int Band(Field field)
+    internal static int Rank(Field field)
         => field.Kind == "profile_buttons" || field.Badges ? 0 : GroupOf(field) == "advanced" ? 2 : 1;
 }

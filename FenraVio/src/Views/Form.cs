@@ -12,13 +12,13 @@ public sealed partial class Form
 {
     private readonly Values _values;
     private readonly Action _rebuild;
-    private readonly Action<string> _heard;
+    private readonly Action<string> _onChanged;
     private int _build;
 
     private const double TwoColumnsFrom = 760;
     private const double RuledGap = 17;
 
-    private readonly Dictionary<string, List<Action>> _cells = [];
+    private readonly Dictionary<string, List<Action>> _repaints = [];
     private readonly HashSet<string> _shaping = [];
     private readonly ListMemory _lists = new();
     private readonly HashSet<string> _asking = [];
@@ -38,7 +38,7 @@ public sealed partial class Form
         _values = values;
         _rebuild = rebuild;
         Presets.Carried += Carry;
-        _values.Changed += _heard = id =>
+        _values.Changed += _onChanged = id =>
         {
             if (_shaping.Contains(id))
             {
@@ -46,29 +46,29 @@ public sealed partial class Form
                 return;
             }
 
-            if (!_cells.TryGetValue(id, out var repaints))
+            if (!_repaints.TryGetValue(id, out var repaints))
             {
                 return;
             }
 
             // Iterates a copy because a repaint may register or drop repaints for the same field
             // while the loop runs.
-            foreach (var now in repaints.ToArray())
+            foreach (var repaint in repaints.ToArray())
             {
-                now();
+                repaint();
             }
         };
     }
 
     public void Detach()
     {
-        _values.Changed -= _heard;
+        _values.Changed -= _onChanged;
         Presets.Carried -= Carry;
     }
 
     public void Forget()
     {
-        _cells.Clear();
+        _repaints.Clear();
         _shaping.Clear();
         _sifters.Clear();
         // Bumping the build counter marks anything started by an earlier build as stale once the
@@ -113,9 +113,9 @@ public sealed partial class Form
     /// </summary>
     private void Watch(Field field, Action repaint)
     {
-        if (!_cells.TryGetValue(field.Id, out var repaints))
+        if (!_repaints.TryGetValue(field.Id, out var repaints))
         {
-            _cells[field.Id] = repaints = [];
+            _repaints[field.Id] = repaints = [];
         }
 
         repaints.Add(repaint);
@@ -178,26 +178,26 @@ public sealed partial class Form
         var panel = new StackPanel { Spacing = 8 };
         Grid.SetIsSharedSizeScope(panel, true);
 
-        var reader = drawn
+        var visible = drawn
             .Where(InSight)
             .ToList();
 
-        var carousels = reader.Where(field => field.Kind == "tabs").ToList();
+        var tabs = visible.Where(field => field.Kind == "tabs").ToList();
         // Profile buttons and badge fields sort first within a group order, advanced fields last,
         // everything else in between.
         int Rank(Field field) => field.Kind == "profile_buttons" || field.Badges ? 0 : GroupOf(field) == "advanced" ? 2 : 1;
-        var strip = carousels.Count > 0
+        var strip = tabs.Count > 0
             ? new StackPanel { Spacing = 6 }
             : null;
         // The tab strip is returned separately so the caller can place it outside the scrolling
         // body; it stays null when there are no tabs.
         bands = strip;
-        foreach (var band in carousels)
+        foreach (var band in tabs)
         {
             strip!.Children.Add(Band(node, band));
         }
 
-        var groups = reader
+        var groups = visible
             .Where(field => field.Kind != "tabs")
             .OrderBy(field => field.GroupOrder)
             .ThenBy(Rank)
@@ -310,13 +310,13 @@ public sealed partial class Form
             // group name.
             if (group.Key == "advanced")
             {
-                var head = new Border { Height = 1, Margin = new(0, 2, 0, 6) };
-                head.Ink(Border.BackgroundProperty, "SepInk");
-                var note = new StackPanel();
-                note.Children.Add(new TextBlock { Text = Upper(Lang.T("Дополнительно")), Classes = { "grp" } });
-                note.Children.Add(head);
-                note.Children.Add(stack);
-                panel.Children.Add(note);
+                var rule = new Border { Height = 1, Margin = new(0, 2, 0, 6) };
+                rule.Ink(Border.BackgroundProperty, "SepInk");
+                var advanced = new StackPanel();
+                advanced.Children.Add(new TextBlock { Text = Upper(Lang.T("Дополнительно")), Classes = { "grp" } });
+                advanced.Children.Add(rule);
+                advanced.Children.Add(stack);
+                panel.Children.Add(advanced);
                 continue;
             }
 
@@ -329,9 +329,9 @@ public sealed partial class Form
 
             // A group made only of list fields with no title is added bare, since each list cell
             // draws its own frame.
-            var whole = group.All(Values.IsList);
+            var onlyLists = group.All(Values.IsList);
             panel.Children.Add(
-                (!whole || name.Length > 0)
+                (!onlyLists || name.Length > 0)
                     ? new Border { Classes = { "grp" }, Child = stack }
                     : stack);
         }
@@ -436,22 +436,22 @@ public sealed partial class Form
         page.Children.Add(right);
         // Remembers the last layout so a resize that stays on the same side of the threshold does
         // nothing.
-        bool? were = null;
+        bool? wasStacked = null;
         void Lay(double width)
         {
             // A width of zero means not yet measured and keeps side-by-side columns; narrower than
             // 760 stacks the right column under the left.
-            var wanted = width > 0 && width < TwoColumnsFrom;
-            if (wanted == were)
+            var stacked = width > 0 && width < TwoColumnsFrom;
+            if (stacked == wasStacked)
             {
                 return;
             }
 
-            were = wanted;
-            divider.IsVisible = !wanted;
-            Grid.SetColumn(right, wanted ? 0 : 2);
+            wasStacked = stacked;
+            divider.IsVisible = !stacked;
+            Grid.SetColumn(right, stacked ? 0 : 2);
             Grid.SetRow(left, 0);
-            Grid.SetRow(right, wanted ? 1 : 0);
+            Grid.SetRow(right, stacked ? 1 : 0);
         }
         // Starts in the side-by-side layout until the first real size arrives.
         Lay(TwoColumnsFrom);
