@@ -33,7 +33,7 @@ public static class Estimation
     /// <summary>The face: the chosen option's name, the value itself when the list lacks it, or
     /// the field's placeholder while nothing is chosen; <paramref name="said"/> shows the list's
     /// trouble when it has some.</summary>
-    public static void Choice(Field field, string current, List<Option> options, TextBlock face, TextBlock said, string trouble)
+    public static void Face(Field field, string current, List<Option> options, TextBlock face, TextBlock said, string trouble)
     {
         var name = options.FirstOrDefault(option => !option.Header && option.Key == current)?.Name ?? current;
         face.Text = name.Length > 0 ? name : field.Prompt.Length > 0 ? field.Prompt : Lang.T("не выбрано");

@@ -54,7 +54,7 @@ public sealed partial class Form
     {
         var content = field.Kind switch
         {
-            "radio" or "tabs" or "select" => Many(node, field) ? Dropdown(node, field) : Choice(node, field),
+            "radio" or "tabs" or "select" => AsDropdown(node, field) ? Dropdown(node, field) : Choice(node, field),
             "checkboxes" or "multiselect" when OptionsOf(node, field) is var (rows, note) => Ticks(node, field, rows, note, 3),
             "number" => NumberBox(field),
             "textarea" or "markdown_editor" => TextBox(field, field.Rows > 0 ? field.Rows : 5),

@@ -151,7 +151,7 @@ public sealed partial class Form
         };
         // Opening runs before the popup is shown, so focus is set again once it is open.
         flyout.Opened += (_, _) => search.Focus();
-        Watch(field, () => Estimation.Choice(field, _values.Get(field), options, face, said, trouble));
+        Watch(field, () => Estimation.Face(field, _values.Get(field), options, face, said, trouble));
         return button;
     }
 

@@ -32,7 +32,7 @@ public sealed partial class Form
 
     /// <summary>A radio, select or tabs field with a view of "dropdown" or more than 12 choices
     /// is drawn as the searchable dropdown; a dynamic field counts the list it was given.</summary>
-    private bool Many(Node node, Field field)
+    private bool AsDropdown(Node node, Field field)
     {
         var options = field.Dynamic && _lists.TryGet(ListKey(node, field), out var got) ? got.Rows : field.Options;
         return field.View == "dropdown" || Real(options).Count > 12;
@@ -156,17 +156,17 @@ public sealed partial class Form
         return row;
     }
 
+    /// <summary>Counts the asks for the SMB list, so only the latest one lands.</summary>
+    private int _smbAsked;
+
     /// <summary>
     /// The SMB logins the console program keeps: choosing one stores its record; a computer and
     /// user typed in are stored as a manual entry, and can be saved. The chosen record can be
     /// forgotten and all of them cleared; the list is read again after each.
     /// </summary>
-    /// <summary>Counts the asks for the SMB list, so only the latest one lands.</summary>
-    private int _smbAsked;
-
     private Control Smb(Node node, Field field)
     {
-        const string kept = "smb";
+        const string listKey = "smb";
         var records = new WrapPanel { Orientation = Orientation.Horizontal };
         var note = new TextBlock { Classes = { "note", "warn" }, TextWrapping = TextWrapping.Wrap, IsVisible = false, Margin = new Thickness(0, 0, 0, 4) };
         var computer = new TextBox { Classes = { "masks" }, PlaceholderText = Lang.T("компьютер"), Margin = new Thickness(0, 0, 6, 0) };
@@ -251,7 +251,7 @@ public sealed partial class Form
             // An earlier ask, of this control or of one built before it, that ends after a later one
             // would bring back the list as it was.
             if (mine != _smbAsked) return;
-            _lists.Put(kept, got, trouble.Length > 0 ? trouble : error, 0);
+            _lists.Put(listKey, got, trouble.Length > 0 ? trouble : error, 0);
             // A page built anew meanwhile shows the kept list only when it is built again.
             if (TopLevel.GetTopLevel(records) is null) _rebuild();
             else Show(got, trouble.Length > 0 ? trouble : error);
@@ -286,7 +286,7 @@ public sealed partial class Form
         };
 
         Watch(field, Paint);
-        if (_lists.TryGet(kept, out var known))
+        if (_lists.TryGet(listKey, out var known))
         {
             Show(known.Rows, known.Message);
         }

@@ -65,8 +65,8 @@ public sealed partial class Form
         var usual = App.SizeOf("FontCard", 11.5);
         var sheets = new List<(Panel Body, Grid Inner, Border Sheet)>();
         var cards = new List<(Border Card, ToggleButton Tick, TextBlock Title)>();
-        var blocks = new List<Border>();
-        var faces = new List<(Border Card, Option Option, Border Block)>();
+        var groups = new List<Border>();
+        var faces = new List<(Border Card, Option Option, Border Group)>();
         var leftStack = new StackPanel();
         var rightStack = new StackPanel();
         Grid.SetColumn(rightStack, 2);
@@ -82,9 +82,9 @@ public sealed partial class Form
         var smaller = false;
         var wraps = false;
         var pair = false;
-        bool? stacked = null;
-        var stackedBy = 0;
-        double? stackedWide = null;
+        bool? arrangedPair = null;
+        var arrangedColumns = 0;
+        double? arrangedWidth = null;
         block.SizeChanged += (_, _) =>
         {
             // Width is measured in 78-pixel units. For example, 700 px gives 8 units, which makes
@@ -102,12 +102,12 @@ public sealed partial class Form
             pair = chats && block.Bounds.Width >= 1500;
             // Re-arranges only when the pairing, the column count or the width actually changed,
             // because Arrange rebuilds every sheet grid.
-            if (pair != stacked || fit != stackedBy || stackedWide != block.Bounds.Width)
+            if (pair != arrangedPair || fit != arrangedColumns || arrangedWidth != block.Bounds.Width)
             {
                 columns = fit;
-                stacked = pair;
-                stackedBy = fit;
-                stackedWide = block.Bounds.Width;
+                arrangedPair = pair;
+                arrangedColumns = fit;
+                arrangedWidth = block.Bounds.Width;
                 Arrange();
             }
         };
@@ -152,8 +152,8 @@ public sealed partial class Form
                 stack.Children.Add(new TextBlock { Classes = { "grp" }, Text = Upper(child.Name) });
                 // The shared two-column stacks grid is added to the list once, at the first
                 // header. Group borders are placed into it later by Arrange.
-                if (blocks.Count == 0) list.Children.Add(stacks);
-                blocks.Add(group = new Border { Classes = { "grp", "inner" }, Child = stack });
+                if (groups.Count == 0) list.Children.Add(stacks);
+                groups.Add(group = new Border { Classes = { "grp", "inner" }, Child = stack });
                 target = stack;
                 sheetGrid = null;
                 continue;
@@ -168,11 +168,11 @@ public sealed partial class Form
                     Margin = new Thickness(0, 1, RuledGap, 9),
                     IsVisible = false
                 }.Ink(Border.BackgroundProperty, "SepInk");
-                var card = new Panel();
-                card.Children.Add(sheetGrid);
-                card.Children.Add(sheet);
-                target.Children.Add(card);
-                sheets.Add((card, sheetGrid, sheet));
+                var sheetBody = new Panel();
+                sheetBody.Children.Add(sheetGrid);
+                sheetBody.Children.Add(sheet);
+                target.Children.Add(sheetBody);
+                sheets.Add((sheetBody, sheetGrid, sheet));
                 // Records the sheet grid against its group border. Only the first sheet after a
                 // header exists per group, so each group maps to one grid.
                 if (group != null) sheetOf[group] = sheetGrid;
@@ -211,26 +211,26 @@ public sealed partial class Form
                 Grid.SetColumn(tools, 1);
                 tile.Children.Add(tools);
             }
-            var card_ = new Border { Classes = { "ptile" }, Child = tile, BorderBrush = look.Rim, Background = look.Wash };
+            var card = new Border { Classes = { "ptile" }, Child = tile, BorderBrush = look.Rim, Background = look.Wash };
             // Checking the card resets the hover colours to the resting look.
             tick.IsCheckedChanged += (_, _) =>
             {
-                card_.BorderBrush = look.Rim;
-                card_.Background = look.Wash;
+                card.BorderBrush = look.Rim;
+                card.Background = look.Wash;
             };
-            card_.PointerEntered += (_, _) =>
+            card.PointerEntered += (_, _) =>
             {
-                card_.BorderBrush = look.Ink;
-                card_.Background = look.Some;
+                card.BorderBrush = look.Ink;
+                card.Background = look.WashOver;
             };
-            card_.PointerExited += (_, _) =>
+            card.PointerExited += (_, _) =>
             {
-                card_.BorderBrush = look.Rim;
-                card_.Background = look.Wash;
+                card.BorderBrush = look.Rim;
+                card.Background = look.Wash;
             };
-            cards.Add((card_, tick, text));
-            faces.Add((card_, child, group));
-            sheetGrid.Children.Add(card_);
+            cards.Add((card, tick, text));
+            faces.Add((card, child, group));
+            sheetGrid.Children.Add(card);
         }
         // Initial layout before any size change. `columns` is still 1 here.
         Arrange();
@@ -263,7 +263,7 @@ public sealed partial class Form
         header.Children.Add(count);
         // Select-all and clear buttons appear only for more than three cards, or always for chat
         // lists.
-        if (ticks.Count > 3 || field.Display == "ai_chats")
+        if (ticks.Count > 3 || chats)
         {
             header.Children.Add(All("ВСЕ", "Отметить все, что в списке на виду.", true));
             header.Children.Add(All("СНЯТЬ", "Снять отметки со всего, что в списке на виду.", false));
@@ -360,8 +360,8 @@ public sealed partial class Form
             leftStack.Children.Clear();
             rightStack.Children.Clear();
             wideStack.Children.Clear();
-            for (var at = 0; at < blocks.Count; at++)
-                (pair ? at % 2 == 0 ? leftStack : rightStack : wideStack).Children.Add(blocks[at]);
+            for (var at = 0; at < groups.Count; at++)
+                (pair ? at % 2 == 0 ? leftStack : rightStack : wideStack).Children.Add(groups[at]);
             rightStack.IsVisible = pair;
         }
 
@@ -372,9 +372,9 @@ public sealed partial class Form
                 face.Card.IsVisible = face.Option.Matches(_pageQuery) && face.Option.Matches(search);
             noMatches.IsVisible = !faces.Any(face => face.Card.IsVisible);
             // A group border is hidden when none of its cards are visible. Cards placed before any
-            // header have a null block and never affect a group.
-            foreach (var part in blocks)
-                part.IsVisible = faces.Any(face => face.Block == part && face.Card.IsVisible);
+            // header have a null group and never affect a group.
+            foreach (var part in groups)
+                part.IsVisible = faces.Any(face => face.Group == part && face.Card.IsVisible);
             // Re-arranges so the visible cards close up without gaps.
             Arrange();
         }
@@ -476,13 +476,12 @@ public sealed partial class Form
             }
             else
             {
-                var button_ = new Button
+                button = new Button
                 {
                     Classes = { "small" },
                     Content = label,
                     Margin = new Thickness(0, 0, 4, 4)
                 };
-                button = button_;
                 button.Click += (_, _) => FenraVio.Core.Presets.Pick(node, preset);
             }
             AutomationProperties.SetAutomationId(button, "set_" + field.Id + "_" + preset.Id);

@@ -345,7 +345,7 @@ public sealed partial class Form
     {
         bool Heads(Field field) =>
             field.Kind is "radio" or "select"
-            && !Many(node, field)
+            && !AsDropdown(node, field)
             && field.Name.Length > 0;
 
         // The left column takes the larger half: 5 fields split 3 and 2, 1 field stays alone with

@@ -106,15 +106,15 @@ public static class Tones
             : Accents["default"]);
         // The hex fallback applies when the key is missing or the resource isn't a solid-colour
         // brush.
-        var gap = Theme("PanelBg", "#0e1114");
+        var panel = Theme("PanelBg", "#0e1114");
         // The separator colour is first settled onto the panel, then only 20% of it is kept. This
         // gives a rim barely off the panel colour.
-        var hairline = Mix(Over(Theme("SepInk", "#2a343a"), gap), 0.2, gap);
+        var hairline = Mix(Over(Theme("SepInk", "#2a343a"), panel), 0.2, panel);
         // "Plain" draws as a button: the panel below, the theme's own ink,
         // and the theme accent on its rim when hovered or held.
         var plain = tone == "plain";
         // This is the theme's own accent, used where "plain" needs a highlight.
-        var pond = Theme("Quasar", "#58a6ff");
+        var themeAccent = Theme("Quasar", "#58a6ff");
         var bright = tone == "gold" || tone == "latest";
 
         // Rim: a hairline at rest, stronger under the pointer, strongest
@@ -122,24 +122,24 @@ public static class Tones
         brushes["ToneRim"] = new SolidColorBrush(plain ? hairline : Mix(accent, tone == "gold" ? 0.45 : (bright ? 0.30 : 0.07), hairline));
         // Hover gives the accent more weight than rest: 0.32 against 0.07, or 0.70 for "gold" and
         // "latest".
-        brushes["ToneRimOver"] = new SolidColorBrush(plain ? Mix(pond, 0.30, hairline) : Mix(accent, bright ? 0.70 : 0.32, hairline));
-        var rimOn = Mix(pond, 0.30, gap);
+        brushes["ToneRimOver"] = new SolidColorBrush(plain ? Mix(themeAccent, 0.30, hairline) : Mix(accent, bright ? 0.70 : 0.32, hairline));
+        var rimOn = Mix(themeAccent, 0.30, panel);
         // A held "plain" tone shares its colour with its held wash, so rim and fill merge.
         brushes["ToneRimOn"] = new SolidColorBrush(plain ? rimOn : Mix(accent, bright ? 0.95 : 0.70, hairline));
 
         // The under layer: "plain" reads as a solid button — the panel.
         // The hover wash is a touch stronger than the idle ground so the
         // cursor's presence lands; the held wash is stronger still.
-        brushes["ToneWash"] = new SolidColorBrush(plain ? gap : Mix(accent, tone == "gold" ? 0.22 : tone == "latest" ? 0.14 : 0.07, gap));
+        brushes["ToneWash"] = new SolidColorBrush(plain ? panel : Mix(accent, tone == "gold" ? 0.22 : tone == "latest" ? 0.14 : 0.07, panel));
         // "Latest" idles stronger than the rest (0.14), so its hover and held washes rise from there.
-        brushes["ToneWashOver"] = new SolidColorBrush(plain ? gap : Mix(accent, tone == "gold" ? 0.26 : tone == "latest" ? 0.18 : 0.1, gap));
-        brushes["ToneWashOn"] = new SolidColorBrush(plain ? rimOn : Mix(accent, tone == "gold" ? 0.30 : tone == "latest" ? 0.22 : 0.13, gap));
+        brushes["ToneWashOver"] = new SolidColorBrush(plain ? panel : Mix(accent, tone == "gold" ? 0.26 : tone == "latest" ? 0.18 : 0.1, panel));
+        brushes["ToneWashOn"] = new SolidColorBrush(plain ? rimOn : Mix(accent, tone == "gold" ? 0.30 : tone == "latest" ? 0.22 : 0.13, panel));
 
         // The small box and the lit fill: "plain" takes the theme accent.
-        var stand = plain ? pond : accent;
+        var stand = plain ? themeAccent : accent;
         brushes["ToneBoxRim"] = new SolidColorBrush(Mix(stand, 0.80, hairline));
-        brushes["ToneBox"] = new SolidColorBrush(Mix(stand, 0.12, gap));
-        brushes["ToneFill"] = new SolidColorBrush(Mix(stand, 0.74, gap));
+        brushes["ToneBox"] = new SolidColorBrush(Mix(stand, 0.12, panel));
+        brushes["ToneFill"] = new SolidColorBrush(Mix(stand, 0.74, panel));
         // Mixing with white lifts the lit rim above the fill. For example, a channel of 100
         // becomes 100·0.88 + 255·0.12 ≈ 118.
         brushes["ToneFillRim"] = new SolidColorBrush(Mix(stand, 0.88, Colors.White));
@@ -159,11 +159,8 @@ public static class Tones
     public sealed record Look(
         IBrush Rim, IBrush RimOver, IBrush RimOn,
         IBrush Wash, IBrush WashOver, IBrush WashOn,
-        IBrush BoxRim, IBrush Box, IBrush Fill, IBrush FillRim, IBrush Ink)
-    {
-        /// <summary>The wash under the pointer.</summary>
-        public IBrush Some => WashOver;
-    }
+        IBrush BoxRim, IBrush Box, IBrush Fill, IBrush FillRim, IBrush Ink);
+
     /// <summary>The default tone with the theme's muted text colour for its ink.</summary>
     public static Look Muted => Of("default") with { Ink = new SolidColorBrush(Theme("TextMuted", "#8a979f")) };
 }
