@@ -392,12 +392,12 @@ namespace FenraVio.Core
         /// console program keeps.</summary>
         public static async Task<(List<Option> Records, string Error)> Smb(string verb, string value = "")
         {
-            var plan = new List<string> { "smb" };
+            var words = new List<string> { "smb" };
             // Any other verb, including "list", sends only "smb", which lists the records.
-            if (verb == "save") { plan.Add("--save"); plan.Add(value); }
-            else if (verb == "forget") { plan.Add("--forget"); plan.Add(value); }
-            else if (verb == "clear") plan.Add("--clear");
-            var reply = await Call(plan, 30000);
+            if (verb == "save") { words.Add("--save"); words.Add(value); }
+            else if (verb == "forget") { words.Add("--forget"); words.Add(value); }
+            else if (verb == "clear") words.Add("--clear");
+            var reply = await Call(words, 30000);
             try
             {
                 // An empty or unreadable reply makes Parse throw, and standard error is reported

@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 
 namespace FenraVio.Core;
 
-/// <summary>The description the console command produces by `describe --json` - the one shape
+/// <summary>The description the console command produces by `describe` - the one shape
 /// everything in the GUI is drawn from.</summary>
 public sealed class Described
 {

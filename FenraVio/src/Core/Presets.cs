@@ -10,7 +10,7 @@ public static class Presets
     /// arrived (the store of the page, the list field, the wanted keys).</summary>
     public static event Action<Values, Node, Field, List<string>>? Carried;
 
-    public static bool Exists(Preset preset) => preset.Values.Count + preset.Pick.Count + preset.Toggle.Count > 0;
+    public static bool DoesSomething(Preset preset) => preset.Values.Count + preset.Pick.Count + preset.Toggle.Count > 0;
 
     public static bool HasState(Preset preset) => preset.Toggle.Count > 0;
 

@@ -87,7 +87,7 @@ public sealed class TerminalMemory
         if (History.Count > Limit) History.RemoveRange(Limit, History.Count - Limit);
     }
 
-    /// <summary>Pin moves a command to the pinned band; unpinning returns it at the top of recall.</summary>
+    /// <summary>Pin moves a command to the pinned band; unpinning returns it to recall.</summary>
     public void Pin(string command, bool on)
     {
         command = command.Trim();

@@ -122,7 +122,7 @@ public sealed class Values
 
     // A value the program sets itself; it does not count as the user's answer.
     public void Fix(string id, string value) =>
-        Put(id, value, _known.TryGetValue(id, out var counted) ? DefaultOf(counted) : null, false);
+        Put(id, value, _known.TryGetValue(id, out var field) ? DefaultOf(field) : null, false);
 
     void Put(string id, string value, string fallback, bool byPerson)
     {
@@ -134,7 +134,7 @@ public sealed class Values
         // replace them.
         if (byPerson) store._touched.Add(id);
         // A value equal to the default is dropped, not stored, so IsChanged and ChangedOf see it
-        // as untouched.
+        // as unchanged.
         if (value == fallback) store._held.Remove(id);
         else store._held[id] = value;
         store.Told(id);

@@ -427,7 +427,7 @@ public sealed partial class Form
     {
         var row = new WrapPanel { Orientation = Orientation.Horizontal };
         // A preset with visible_when shows only while the form meets it (Build rebuilds on its keys).
-        foreach (var preset in field.Presets.Where(preset => FenraVio.Core.Presets.Exists(preset) && InSight(preset.VisibleWhen)))
+        foreach (var preset in field.Presets.Where(preset => FenraVio.Core.Presets.DoesSomething(preset) && InSight(preset.VisibleWhen)))
         {
             var (star, title) = Starred(preset.Name);
             object label = star
