@@ -346,8 +346,7 @@ public partial class MainWindow
     async Task ReadState(Page page)
     {
         if (!page.State) return;
-        var state = await Door.State(page.Id);
-        _states[ValueStore.KeyOf(page)] = state;
+        _states[ValueStore.KeyOf(page)] = await Door.State(page.Id);
         if (page == _page) QueueRedraw();
     }
 }

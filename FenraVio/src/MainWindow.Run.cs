@@ -19,7 +19,7 @@ public partial class MainWindow
     DateTime? _stopAsked;
     bool _killed;
     DoorEvent? _finished;
-    /// <summary>The last operation run, whose name the status bar shows in the current language.</summary>
+    /// <summary>The last operation run, whose name the run's facts row (RunNameText) shows in the current language.</summary>
     Node? _ran;
     readonly Stopwatch _clock = new();
     readonly DispatcherTimer _ticker = new() { Interval = TimeSpan.FromSeconds(1) };

@@ -544,8 +544,7 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 18, 0)
         }, "StatusText"));
 
-        // The range is 0 to 100, so a value reads as a percentage: 37 fills 37 of the 240 pixels'
-        // worth of track proportionally.
+        // The range is 0 to 100, so a value reads as a percentage: 37 fills 37% of the 240-pixel track.
         var progressBar = Named(names, new ProgressBar
         {
             Minimum = 0,

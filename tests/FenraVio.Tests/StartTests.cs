@@ -13,7 +13,7 @@ public class StartTests
         foreach (var name in new[] { "VersionText", "ServiceRow", "LangRu", "LangEn", "ThemeButton", "SheetSettings", "SheetAbout",
                      "SectionRow", "PageRow", "BandHost", "PageHost", "CardsNote", "ActionBar", "ActionTitle", "ActionButtons", "ActionReset",
                      "SourceBox", "TargetBox", "FolderTools", "LogPages", "CommandBox", "StatusText", "ProgressBar", "StopButton", "SheetHost" })
-            Assert.NotNull(window.FindControl<Avalonia.Controls.Control>(name) ?? (object?)window.FindNameScope()?.Find(name));
+            Assert.NotNull(window.FindControl<Avalonia.Controls.Control>(name) ?? window.FindNameScope()?.Find(name));
     }
 
     [Fact]

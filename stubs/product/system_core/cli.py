@@ -321,7 +321,7 @@ def login_of(value):
     return (value.get("computer_manual") or value.get("computer") or "").strip(), (value.get("user_manual") or value.get("user") or "").strip()
 
 
-# ---- the operations: each gets (source, target, values), prints as it goes, returns its message ----
+# ---- the operations: each gets (source, target, values, updates), prints as it goes, returns its message ----
 
 def copy_files(src, tgt, p, updates):
     need_source(src)
