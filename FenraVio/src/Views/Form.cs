@@ -183,9 +183,6 @@ public sealed partial class Form
             .ToList();
 
         var tabs = visible.Where(field => field.Kind == "tabs").ToList();
-        // Profile buttons and badge fields sort first within a group order, advanced fields last,
-        // everything else in between.
-        int Rank(Field field) => field.Kind == "profile_buttons" || field.Badges ? 0 : GroupOf(field) == "advanced" ? 2 : 1;
         var strip = tabs.Count > 0
             ? new StackPanel { Spacing = 6 }
             : null;
